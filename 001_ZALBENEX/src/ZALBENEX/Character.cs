@@ -27,7 +27,7 @@ public static class Character
         foreach(var item in worn)
             if(item.Place is not (0 or 9 or >= 15 and <= 16) && item.Place <= 20 && item.Durability != 0)
             {
-                uint quality = item.Id % 10 switch
+                uint quality = (item.Id % 10) switch
                 {
                     9 => 4, 8 => 3, 7 => 2, 6 => 1, _ => 0,
                 };

@@ -179,7 +179,7 @@ public sealed class Hud
 
     /// <summary>A picture on the strip: its section and frame, the source rows
     /// it takes, and where it is placed.</summary>
-    public readonly record struct Piece(string Section, int Frame, int Row, int Rows, int X, int Y);
+    public readonly record struct Piece(string Section, int Frame, int Row, int Rows, int X = 0, int Y = 0);
 
     public static readonly Piece[] Bar =
     {
@@ -204,6 +204,9 @@ public sealed class Hud
     /// use and the section and frame of its picture.</summary>
     public readonly record struct Control(int Id, int X, int Y, int W, int H, string Section, string Name, int Frame = 0)
     {
+        /// <summary>A control with no picture, known by its name only.</summary>
+        public Control(int id, int x, int y, int w, int h, string legacy) : this(id, x, y, w, h, "", legacy) { }
+
         /// <summary>
         /// Half-open: X + W and Y + H fall outside.
         /// </summary>
