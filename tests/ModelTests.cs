@@ -34,8 +34,16 @@ public class ModelTests(ModelFolder folder) : IClassFixture<ModelFolder>
 
     static string[] Names(Role r) => r.Pose(Role.ActionStand, 0).Select(m => m.Phy.Name).ToArray();
 
+    // Counts are entries per table: id=path lines, part sections, effects
     [Fact]
-    public void IndexIsRead() => Assert.StartsWith("ini/c3.wdb (", folder.Index.Source);
+    public void IndexCountsItsTables()
+    {
+        var counts = folder.Index.Index.Counts;
+        Assert.Equal(File.ReadAllLines(Path.Combine(folder.Dir, "ini/3dmotion.ini")).Length, counts["3dmotion"]);
+        Assert.Equal(File.ReadAllLines(Path.Combine(folder.Dir, "ini/armor.ini")).Count(l => l.StartsWith('[')), counts["armor"]);
+        Assert.Equal(Models.EffectNames.Length, counts["3DEffect"]);
+        Assert.Contains($"{counts["weapon"]} weapon", folder.Index.Source);
+    }
 
     [Theory]
     [InlineData(0u, 0u, 0u, 0u, 0u, 0, "v_body hair", "c3/texture/body1.dds")]

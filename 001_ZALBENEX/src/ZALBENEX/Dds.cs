@@ -3,7 +3,7 @@ using System.Text;
 
 namespace ZALBENEX;
 
-// DDS decoding (uncompressed and DXT1-5) to BGRA; other image formats go
+// DDS decoding (uncompressed and DXT1-5) to RGBA; other image formats go
 // through StbImageSharp
 public static partial class Dds
 {
