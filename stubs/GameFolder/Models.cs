@@ -49,8 +49,8 @@ public static class Models
             float w = b switch { 1 => 14, 2 => 15, 3 => 11, _ => 10 }, d = b <= 2 ? 8 : 7;
             var skin = Colour(b);
             uint at = (uint)b * 1000;
-            Mesh Trunk(float bw, float bottom) =>
-                Hex("v_body", new(bottom, d + 1), new(bw, d), 0, -Height, false, Pose2);
+            // a trunk up to the top of the head, a robe wider at the hem
+            Mesh Trunk(float top, float hem) => Hex("v_body", new(hem, d + 1), new(top, d), 0, -Height, true, Pose2);
             Mesh[] points = [Point("v_armet", new(0, 0, -88)), Point("v_r_weapon", new(-(w + 4), -4, -48)), Point("v_l_weapon", new(w + 4, -4, -48))];
             f.Part("armor", b * 1_000_000, f.Model(at + 1, $"c3/mesh/body{b}/bare.c3", [Trunk(w, w), .. points]),
                 f.Texture(at + 1, $"c3/texture/body{b}.dds", 8, 8, "DXT1", (x, y) => x / 2 % 2 == y / 2 % 2 ? skin : ((byte)40, (byte)40, (byte)40, (byte)255)));
@@ -111,7 +111,7 @@ public static class Models
     {
         foreach (int look in new[] { 12, 15 })
         {
-            var beast = Hex("v_body", new(14, 26), new(10, 20), 0, look == 12 ? -40 : -60, false, Pose2, vertex40: look == 12);
+            var beast = Hex("v_body", new(14, 26), new(10, 20), 0, look == 12 ? -40 : -60, true, Pose2, vertex40: look == 12);
             f.Part("armor", look * 1_000_000L, f.Model(9000 + (uint)look, $"c3/monster/{look}/{look}.c3", [beast]),
                 f.Texture(9000 + (uint)look, $"c3/monster/{look}/{look}.dds", 8, 8, look == 12 ? "DXT1" : "DXT5",
                     (x, y) => ((byte)(look * 15), 120, 40, 255)));
@@ -129,13 +129,13 @@ public static class Models
     // motion and no StandByMotion. The arrow is a simple object too.
     static void Npcs(Folder f)
     {
-        var clerk = Hex("v_body", new(12, 8), new(10, 7), 0, -Height, false, Pose2, vertex40: true);
+        var clerk = Hex("v_body", new(12, 8), new(10, 7), 0, -Height, true, Pose2, vertex40: true);
         f.Simple(9100, f.Model(9100, "c3/npc/9100.c3", [clerk]), f.Texture(9100, "c3/npc/9100.dds", 8, 8, "DXT1", (x, y) => (0, 128, 255, 255)));
         f.Ini["npc"].Append("[NpcType10]\r\nSimpleObjID=9100\r\nStandByMotion=1000010001\r\n");
         // StandByMotion drops its seventh digit to name the file
         f.File("c3/npc/100001001.c3", C3(("MOTI", Moti("", 12, k => Skeleton(100, 0, k, 12)[..2]))));
 
-        var guard = Hex("v_body", new(13, 9), new(12, 8), 0, -Height - 10, false, Pose2);
+        var guard = Hex("v_body", new(13, 9), new(12, 8), 0, -Height - 10, true, Pose2);
         f.Simple(9101, f.Model(9101, "c3/npc/9101.c3", C3(guard.Block(), ("MOTI", Moti("XKEY", 20, k => Skeleton(150, 0, k, 20)[..2])))),
             f.Texture(9101, "c3/npc/9101.dds", 8, 8, "DXT5", (x, y) => (255, 255, 0, (byte)(y < 2 ? 128 : 255))));
         f.Ini["npc"].Append("[NpcType20]\r\nSimpleObjID=9101\r\n");
