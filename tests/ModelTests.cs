@@ -165,6 +165,10 @@ public class ModelTests(ModelFolder folder) : IClassFixture<ModelFolder>
         Assert.Equal(plain.Phys.Select(p => p.Name), Role.InPlainOrder(armour, plain).Phys.Select(p => p.Name));
         var blade = Read("c3/weapon/410005.c3");
         Assert.Same(blade, Role.InPlainOrder(blade, plain));
+        // so the armour's pieces take the body's tracks: its points are the bare body's
+        var bare = Role.Load(folder.Index, 1001, 0);
+        var armoured = Role.Load(folder.Index, 1001, 0, new Gear(130005, 0, 0, 0));
+        Assert.Equal(bare.Points(401, 5).OrderBy(p => p.Key), armoured.Points(401, 5).OrderBy(p => p.Key));
     }
 
     [Fact]
