@@ -4,13 +4,14 @@ using ZALBENEX;
 namespace StubGameFolder;
 
 /// <summary>The folder being written. Loose files go to disk at once; files bound for the WDF archives
-/// (c3.wdf, data.wdf, the extra pack), the packed patches (ini/wd.bin) or a map's .7z are held until
-/// <see cref="Close"/>, so a name written there is found only the way the game finds it.</summary>
+/// (c3.wdf, data.wdf), an extra pack or the packed patches (ini/wd.bin) are held until <see cref="Close"/>,
+/// so a name written there is found only the way the game finds it.</summary>
 sealed class Folder(string root)
 {
     public readonly string Root = root;
     readonly Dictionary<string, List<(uint Id, byte[] Data)>> _archives = new();
     readonly List<(string Name, byte[] Data)> _patches = [];
+    readonly SortedSet<string> _packs = [];
 
     public void Loose(string path, byte[] data)
     {
@@ -27,8 +28,23 @@ sealed class Folder(string root)
     /// <summary>A file only inside c3.wdf or data.wdf, found by the hash of its lower-case name.</summary>
     public void Archive(string wdf, string path, byte[] data) => Entry(wdf, Wdf.StringId(path.Replace('\\', '/').ToLowerInvariant()), data);
 
-    /// <summary>A file only inside a pack that ini/package.ini lists, found by its pack hash.</summary>
-    public void Pack(string pack, string path, byte[] data) => Entry(pack, PackHash.Of(path), data);
+    /// <summary>A file only inside an extra pack that ini/package.ini lists, found by its pack hash; the pack
+    /// is the path's first folder.</summary>
+    public void Pack(string path, byte[] data)
+    {
+        string pack = path[..path.IndexOf('/')] + ".wdf";
+        _packs.Add(pack);
+        Entry(pack, PackHash.Of(path), data);
+    }
+
+    /// <summary>Takes a loose file away, for an archive or a patch to hold instead.</summary>
+    public byte[] Take(string path)
+    {
+        string at = Path.Combine(Root, path);
+        byte[] data = File.ReadAllBytes(at);
+        File.Delete(at);
+        return data;
+    }
 
     /// <summary>A file only in ini/wd.bin; the reader files its name under c3/.</summary>
     public void Patch(string c3Path, byte[] data)
@@ -47,6 +63,8 @@ sealed class Folder(string root)
     public void Close()
     {
         foreach (var (name, entries) in _archives) Loose(name, WdfBytes(entries));
+        // The list names the two main archives as well, which the extra packs' reader passes over.
+        if (_packs.Count > 0) Text("ini/package.ini", string.Join("\n", ["c3.wdf", "data.wdf", .. _packs]) + "\n");
         if (_patches.Count == 0) return;
         var o = new MemoryStream();
         var w = new BinaryWriter(o);

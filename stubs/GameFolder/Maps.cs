@@ -108,7 +108,7 @@ static class Maps
         m.Scene("map/scene/house.scene", 80, 40);
         m.Block(80, 40, 4, 4);
         m.Block(81, 37, 1, 1);
-        m.Effect(Fx.MapFountain, 70, 50);
+        m.Effect(Fx.Glow, 70, 50);
         m.Sound("sound/fountain.wav", 70, 50, 12, 0);
         m.Portal(0, 110, 60);
         m.Layer(50, 30, "map/puzzle/sky.pul");
@@ -142,7 +142,7 @@ static class Maps
         m.Scene("map/scene/house.scene", 40, 60);
         m.Block(40, 60, 4, 4);
         m.Block(41, 57, 1, 1);
-        m.Effect(Fx.MapFire, 60, 40);
+        m.Effect(Fx.Fire, 60, 40);
         m.Sound("sound/wind.wav", 60, 60, 30, 5000);
         m.Portal(0, 10, 60);
         m.Layer(30, 20, "map/puzzle/cloud.pul");

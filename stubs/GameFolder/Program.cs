@@ -15,6 +15,17 @@ public static class Maker
         Directory.CreateDirectory(dir);
         var f = new Folder(dir);
         Maps.Write(f);
+        Tables.Write(f);
+        Gui.Write(f);
+        Models.Write(dir);
+        // Some model files are then found only the way the game finds them: the effect pictures in c3.wdf,
+        // the clerk NPC's standing motion in the packed patches.
+        foreach (string picture in Directory.GetFiles(Path.Combine(dir, "c3", "effect", "texture")))
+        {
+            string path = Path.GetRelativePath(dir, picture).Replace('\\', '/');
+            f.Archive("c3.wdf", path, f.Take(path));
+        }
+        f.Patch("c3/npc/100001001.c3", f.Take("c3/npc/100001001.c3"));
         f.Close();
     }
 
