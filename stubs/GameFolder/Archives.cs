@@ -8,14 +8,14 @@ namespace StubGameFolder;
 /// so a name written there is found only the way the game finds it.</summary>
 sealed class Folder(string root)
 {
-    public readonly string Root = root;
+    readonly string _root = root;
     readonly Dictionary<string, List<(uint Id, byte[] Data)>> _archives = new();
     readonly List<(string Name, byte[] Data)> _patches = [];
     readonly SortedSet<string> _packs = [];
 
     public void Loose(string path, byte[] data)
     {
-        string at = Path.Combine(Root, path);
+        string at = Path.Combine(_root, path);
         Directory.CreateDirectory(Path.GetDirectoryName(at)!);
         File.WriteAllBytes(at, data);
     }
@@ -40,18 +40,14 @@ sealed class Folder(string root)
     /// <summary>Takes a loose file away, for an archive or a patch to hold instead.</summary>
     public byte[] Take(string path)
     {
-        string at = Path.Combine(Root, path);
+        string at = Path.Combine(_root, path);
         byte[] data = File.ReadAllBytes(at);
         File.Delete(at);
         return data;
     }
 
-    /// <summary>A file only in ini/wd.bin; the reader files its name under c3/.</summary>
-    public void Patch(string c3Path, byte[] data)
-    {
-        if (!c3Path.StartsWith("c3/")) throw new ArgumentException("patches hold c3/ files only: " + c3Path);
-        _patches.Add((c3Path[3..], data));
-    }
+    /// <summary>A c3/ file only in ini/wd.bin, which keeps its name without the c3/ the reader puts back.</summary>
+    public void Patch(string c3Path, byte[] data) => _patches.Add((c3Path["c3/".Length..], data));
 
     void Entry(string archive, uint id, byte[] data)
     {
