@@ -154,9 +154,10 @@ internal sealed unsafe partial class Frames : IDisposable
     /// <summary>Null when another copy already holds the shared memory.</summary>
     public static Frames? Create(int w, int h)
     {
-        // CreateNew throws IOException when the name already exists, taken here as another copy
-        // holding it. 2L keeps the size arithmetic in long.
-        try { return new Frames(MemoryMappedFile.CreateNew(Name, Head + 2L * w * h * 4), w, h); }
+        // CreateNew throws IOException when the name (on Linux, the file) already exists, taken
+        // here as another copy holding it. 2L keeps the size arithmetic in long.
+        try { return new Frames(OperatingSystem.IsWindows() ? MemoryMappedFile.CreateNew(Name, Head + 2L * w * h * 4)
+            : MemoryMappedFile.CreateFromFile(ShmPath, FileMode.CreateNew, null, Head + 2L * w * h * 4), w, h); }
         catch (IOException) { return null; }
     }
 
@@ -175,6 +176,7 @@ internal sealed unsafe partial class Frames : IDisposable
         _view.SafeMemoryMappedViewHandle.ReleasePointer();
         _view.Dispose();
         _mmf.Dispose();
+        if (!OperatingSystem.IsWindows()) File.Delete(ShmPath);
     }
 }
 
@@ -194,11 +196,11 @@ internal sealed class Host
 
     public int Run()
     {
-        // The 1 ms system timer resolution lets short sleeps come close to their asked length;
-        // finally always pairs it with timeEndPeriod.
-        timeBeginPeriod(1);
+        // The 1 ms system timer resolution lets short sleeps come close to their asked length on
+        // Windows (winmm is Windows only); finally always pairs it with timeEndPeriod.
+        if (OperatingSystem.IsWindows()) timeBeginPeriod(1);
         try { return RunWatching(); }
-        finally { timeEndPeriod(1); }
+        finally { if (OperatingSystem.IsWindows()) timeEndPeriod(1); }
     }
 
     private int RunWatching()

@@ -29,6 +29,7 @@ internal sealed class Scene : IDisposable {
   const double ServerStepSeconds = 1;
   readonly Options _o;
   readonly XDev _dev;
+  readonly Microsoft.Xna.Framework.Game _game;
   readonly Microsoft.Xna.Framework.Graphics.SpriteBatch _batch;
   readonly Microsoft.Xna.Framework.Graphics.BasicEffect _fx;
   Microsoft.Xna.Framework.Graphics.RenderTarget2D _rt;
@@ -131,6 +132,11 @@ internal sealed class Scene : IDisposable {
     // "NpcType12", and an existing plain section wins.
     foreach (var key in npcs.Keys.Where(k => k.StartsWith("NpcType0") && k.Length > 8).ToList())
       npcs.TryAdd("NpcType" + int.Parse(key.Substring(7)), npcs[key]);
+    // DesktopGL makes a device only on the SDL window of a Game that has started, so one is
+    // started first; its window, sized as the pictures, is the one --show shows.
+    _game = new Microsoft.Xna.Framework.Game();
+    _ = new Microsoft.Xna.Framework.GraphicsDeviceManager(_game) { PreferredBackBufferWidth = o.Width, PreferredBackBufferHeight = o.Height };
+    _game.RunOneFrame();
     _dev = new XDev(Microsoft.Xna.Framework.Graphics.GraphicsAdapter.DefaultAdapter, Microsoft.Xna.Framework.Graphics.GraphicsProfile.HiDef,
       new Microsoft.Xna.Framework.Graphics.PresentationParameters { BackBufferWidth = o.Width, BackBufferHeight = o.Height, DeviceWindowHandle = window, DepthStencilFormat = DepthFormat.Depth24, IsFullScreen = false });
     Log.Line("drawing on " + _dev.Adapter.Description);
@@ -2311,6 +2317,6 @@ internal sealed class Scene : IDisposable {
     foreach (var t in _textures.Values) t.tex?.Dispose();
     foreach (var t in _names.Values) t?.Dispose();
     _text?.Dispose();
-    _rt.Dispose(); _fx.Dispose(); _batch.Dispose(); _dev.Dispose(); _files.Dispose();
+    _rt.Dispose(); _fx.Dispose(); _batch.Dispose(); _dev.Dispose(); _game.Dispose(); _files.Dispose();
   }
 }
