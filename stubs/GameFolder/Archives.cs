@@ -34,7 +34,7 @@ sealed class Folder(string root)
     {
         string pack = path[..path.IndexOf('/')] + ".wdf";
         _packs.Add(pack);
-        Entry(pack, PackHash.Of(path), data);
+        Entry(pack, TerrainHost.ClPacks.CoHash(path), data);
     }
 
     /// <summary>Takes a loose file away, for an archive or a patch to hold instead.</summary>
