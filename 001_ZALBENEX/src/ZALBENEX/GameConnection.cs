@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Globalization;
 using System.Net.Sockets;
 
 namespace ZALBENEX;
@@ -57,7 +58,8 @@ public sealed class GameConnection : IDisposable
             Closed = _disposed ? "the connection was closed here"
                 : e is EndOfStreamException ? "the server closed the connection"
                 : e is IOException { InnerException: SocketException { SocketErrorCode: SocketError.TimedOut } }
-                    ? $"the game server sent nothing for {_socket.ReceiveTimeout / 1000.0:0.#} s"
+                    ? "the game server sent nothing for "
+                        + (_socket.ReceiveTimeout / 1000.0).ToString("0.#", CultureInfo.InvariantCulture) + " s"
                 : e is InvalidDataException ? e.Message
                 : "the connection failed: " + e.Message;
             Inbox.CompleteAdding();
