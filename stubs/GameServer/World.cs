@@ -5,7 +5,6 @@
 namespace StubGameServer;
 
 using System.Globalization;
-using System.Text;
 using ZALBENEX;
 
 /// <summary>Something a viewer can have in view: a character, NPC, ground item or trap.</summary>
@@ -116,6 +115,10 @@ internal sealed class World
     public string Greeting = "";
     public int StepMs = 250, View = 18;
 
+    /// <summary>What a character can be told to do under 'does'.</summary>
+    private static readonly string[] Acts = ["walk", "run", "jump", "dash", "turn", "pose", "swing", "shoot", "cast",
+        "status", "look", "level", "effect", "drop", "lift", "leave", "teleport"];
+
     private readonly List<(long Due, Action Do)> _later = new();
     private readonly System.Diagnostics.Stopwatch _clock = System.Diagnostics.Stopwatch.StartNew();
     private readonly Random _random = new();
@@ -168,7 +171,13 @@ internal sealed class World
             if (!w.Maps[t.Map].Walkable(t.X, t.Y) && t is Being)
                 throw new InvalidDataException($"{worldFile}: {t.Id} stands on {t.X},{t.Y}, which is not walkable on map {t.Map}");
             if (t is Trap trap) trap.Flip = trap.On;
-            if (t is Being b) b.NextAct = w._random.Next(Math.Max(1, b.Every));
+            if (t is not Being b) continue;
+            b.NextAct = w._random.Next(b.Every);
+            // A word the world does not know would make him stand idle without a word said.
+            if (b.Does.FirstOrDefault(d => !Acts.Contains(d)) is { } odd)
+                throw new InvalidDataException($"{worldFile}: {b.Id} does '{odd}', which is none of {string.Join(", ", Acts)}");
+            if (b.Skills.FirstOrDefault(k => !w.Skills.ContainsKey(k)) is var k and not 0)
+                throw new InvalidDataException($"{worldFile}: {b.Id} casts skill {k}, which has no [skill {k}]");
         }
         w._nextId = w.Things.Keys.Max() + 1;
         return w;
@@ -316,7 +325,8 @@ internal sealed class World
                 return true;
             case "drop":
             {
-                if (b.Drops.Length == 0 || Things.Values.Any(t => t is Item && t.Map == b.Map && t.X == b.X && t.Y == b.Y)) return false;
+                // Not where something lies already, which also keeps the ground around him from filling up.
+                if (b.Drops.Length == 0 || Things.Values.Any(t => t is Item && t.Map == b.Map && Cells(t, b) <= 2)) return false;
                 var item = new Item { Id = _nextId++, Type = b.Drops[_random.Next(b.Drops.Length)], Colour = 3, Map = b.Map, X = b.X, Y = b.Y };
                 Things[item.Id] = item;
                 return true;
@@ -339,9 +349,6 @@ internal sealed class World
                 if (b.Away is not { } away) return false;
                 var (map, x, y) = b.AnchorMap == b.HomeMap && b.AnchorX == b.HomeX && b.AnchorY == b.HomeY
                     ? away : (b.HomeMap, b.HomeX, b.HomeY);
-                // Those who follow him see the far move and then the new place from scratch.
-                var far = Wire.Action(b.Id, SignIn.Teleport, x, y, b.Facing, map);
-                foreach (var v in Viewers.Where(v => v.Follow == b.Id && v.Seeing)) { v.Send(far); v.Known.Clear(); }
                 Put(b, map, x, y);
                 return true;
             }
@@ -447,9 +454,12 @@ internal sealed class World
         if (d >= 0) b.Facing = d;
     }
 
-    /// <summary>Sets him down somewhere new, which also becomes the place he roams around.</summary>
-    private static void Put(Being b, uint map, int x, int y)
+    /// <summary>Sets him down somewhere new (a teleport, a return, a rebirth), which also becomes the
+    /// place he roams around. Those who follow him see the far move, then the new place from scratch.</summary>
+    private void Put(Being b, uint map, int x, int y)
     {
+        var far = Wire.Action(b.Id, SignIn.Teleport, x, y, b.Facing, map);
+        foreach (var v in Viewers.Where(v => v.Follow == b.Id && v.Seeing)) { v.Send(far); v.Known.Clear(); }
         b.Map = b.AnchorMap = map; b.X = b.AnchorX = x; b.Y = b.AnchorY = y; b.Pose = 0;
     }
 
