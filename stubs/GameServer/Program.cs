@@ -4,6 +4,7 @@
 namespace StubGameServer;
 
 using System.Globalization;
+using System.Runtime.InteropServices;
 
 public static class Program
 {
@@ -25,11 +26,14 @@ public static class Program
         using var server = Server.Start(world, game, Port("--auth-port", 9960), Port("--game-port", 5816), Port("--relay-port", 9970),
             line => Console.WriteLine(DateTime.Now.ToString("HH:mm:ss ", CultureInfo.InvariantCulture) + line));
         Console.WriteLine($"serving {world} on 127.0.0.1: sign-in {server.AuthPort}, game {server.GamePort}, relay {server.RelayPort}");
-        // Ctrl+C and a kill both end here, so the server closes its connections cleanly.
+        // Ctrl+C and a kill both end here instead of ending the process, so the server is disposed
+        // and closes its connections cleanly.
         using var stop = new ManualResetEventSlim();
-        Console.CancelKeyPress += (_, e) => { e.Cancel = true; stop.Set(); };
-        AppDomain.CurrentDomain.ProcessExit += (_, _) => stop.Set();
+        void Stop(PosixSignalContext c) { c.Cancel = true; stop.Set(); }
+        using var interrupt = PosixSignalRegistration.Create(PosixSignal.SIGINT, Stop);
+        using var terminate = PosixSignalRegistration.Create(PosixSignal.SIGTERM, Stop);
         stop.Wait();
+        Console.WriteLine("stopped");
         return 0;
     }
 }
