@@ -7,8 +7,8 @@ using ZALBENEX;
 
 internal static class Wire
 {
-    /// <summary>A character (10014): look, id, guild, status words, gear, hair, cell, facing and
-    /// pose, then the name list at 211.</summary>
+    /// <summary>A character (10014): look, id, guild, status words, gear, hair, cell, facing, pose,
+    /// noble rank and title, then the name list at 211.</summary>
     public static byte[] Spawn(Being b)
     {
         var p = Body(211 - 4, Strings(b.Name, ""));
@@ -18,6 +18,7 @@ internal static class Wire
         Put(p, 38, b.Helmet); Put(p, 42, b.Garment); Put(p, 46, b.Armor); Put(p, 50, b.Left); Put(p, 54, b.Right);
         Put16(p, 78, b.Hair); Put16(p, 80, b.X); Put16(p, 82, b.Y);
         p[84] = (byte)b.Facing; p[85] = (byte)b.Pose;
+        Put(p, 113, b.Noble); Put16(p, 161, b.Title);
         return SignIn.Packet(10014, p[4..]);
     }
 

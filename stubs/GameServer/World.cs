@@ -34,7 +34,8 @@ internal sealed class Being : Thing
     public (uint Map, int X, int Y)? Away;
     public int Facing, Pose, Level;
     public uint Look, Mesh, Transform;
-    public ushort Hair, NpcKind, GuildId;
+    public ushort Hair, NpcKind, GuildId, Title;
+    public uint Noble;
     public string Guild = "";
     public int Health, MaxHealth, Mana;
     public uint Helmet, Armor, Garment, Right, Left;
@@ -195,6 +196,7 @@ internal sealed class World
             Level = Int(s, "level", 1), MaxHealth = Int(s, "health", 0), Mana = Int(s, "mana", 0),
             Helmet = UInt(s, "helmet"), Armor = UInt(s, "armor"), Garment = UInt(s, "garment"),
             Right = UInt(s, "right"), Left = UInt(s, "left"), NpcKind = (ushort)Int(s, "kind", 0),
+            Noble = UInt(s, "noble"), Title = (ushort)Int(s, "title", 0),
             Transform = UInt(s, "transform"), Every = Math.Max(50, Int(s, "every", 1500)), Roam = Int(s, "roam", 8),
             Statuses = List(s, "statuses").Select(v => (int)Number(v)).ToArray(),
             Poses = List(s, "poses").Select(v => (int)Number(v)).ToArray(),
