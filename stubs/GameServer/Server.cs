@@ -182,6 +182,8 @@ public sealed class Server : IDisposable
             throw new InvalidDataException("key exchange answer has no TQClient seal");
         cipher.SetKey(BigInteger.ModPow(theirs, mine, Prime).ToByteArray(isUnsigned: true, isBigEndian: true));
 
+        // A watcher speaks only every 20 s (its 114 poke), so past the key exchange reads wait for good.
+        s.ReceiveTimeout = 0;
         var conn = new GameConnection(s, cipher);
         Viewer? viewer = null;
         lock (_open) _open.Add(conn);
