@@ -8,6 +8,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using StbImageSharp;
 using Server = StubGameServer.Server;
+using Program = TerrainHost.Program;
 using TerrainHost;
 using Xunit;
 using ZALBENEX;
@@ -111,6 +112,18 @@ public class WatchTests : IClassFixture<WatchWorld>
         Assert.Equal(2, Run());
         Assert.Equal(2, Run("--host", "127.0.0.1", "--game", Path.Combine(_world.Dir, "none")));
         Assert.Contains("nothing to do", Log);
+    }
+
+    [Fact]
+    public void TheSelfCheckReportsOnTheWholeFolder()
+    {
+        string report = Path.GetTempFileName();
+        Assert.Equal(0, Program.Run(["--selfcheck", report, "--game", _world.Dir]));
+        int effects = new ModelIndex(File.ReadAllBytes(Path.Combine(_world.Dir, "ini", "c3.wdb"))).Effects.Count;
+        Assert.StartsWith($"EFFECTS: {effects} effects, ", File.ReadAllText(report));
+        Assert.Matches(@"GEAR: [1-9]\d* item x body loads, 0 threw", File.ReadAllText(report));
+        Assert.Matches(@"MONSTERS: [1-9]\d* looks, 0 failed; NPCS: 2 looks, 0 failed", File.ReadAllText(report));
+        Assert.True(File.Exists(report + ".gear.txt"));
     }
 
     [Fact]
