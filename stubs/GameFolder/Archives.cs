@@ -1,3 +1,4 @@
+// Stand-in for the game folder's archives: loose files, WDF archives, the ini/wd.bin patches and the extra pack, for runs and tests (part of stubs/GameFolder).
 using System.Text;
 using ZALBENEX;
 

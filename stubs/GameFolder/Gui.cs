@@ -1,3 +1,4 @@
+// Stand-in for the game folder's window data: the bar's pictures and regions, the shop, dialogue places and magic types, for runs and tests (part of stubs/GameFolder).
 using System.Text;
 using ZALBENEX;
 using static StubGameFolder.Pictures;

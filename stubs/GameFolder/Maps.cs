@@ -1,3 +1,4 @@
+// Stand-in for the game folder's maps: ini/GameMap.dat, the two maps, their puzzles, ground pictures, scenes and layers, for runs and tests (part of stubs/GameFolder).
 using System.Text;
 using static StubGameFolder.Pictures;
 

@@ -1,3 +1,4 @@
+// Stand-in for the game folder's plain patterned pictures, for runs and tests (part of stubs/GameFolder).
 namespace StubGameFolder;
 
 /// <summary>The plain patterned pictures of the folder, as DDS or as TGA (the bar's pictures are named .tga

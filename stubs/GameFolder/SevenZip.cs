@@ -1,3 +1,4 @@
+// Stand-in for the game folder's packed map: a one-file 7z archive, its data compressed with LZMA, for runs and tests (part of stubs/GameFolder).
 using System.Text;
 using SharpCompress.Compressors.LZMA;
 

@@ -1,3 +1,4 @@
+// Stand-in for the game folder's tables: effects, skills, gear, hits, items, icons, traps, NPCs and strings, for runs and tests (part of stubs/GameFolder).
 using System.Text;
 using static StubGameFolder.Pictures;
 
