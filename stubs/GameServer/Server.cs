@@ -8,6 +8,7 @@ using System.Net.Sockets;
 using System.Numerics;
 using System.Security.Cryptography;
 using System.Text;
+using TerrainHost;
 using ZALBENEX;
 
 /// <summary>The three ports and the world behind them; Dispose ends every connection cleanly.</summary>
@@ -271,11 +272,11 @@ public sealed class Server : IDisposable
             BitConverter.GetBytes(hero.Id).CopyTo(hello, 8);
             BitConverter.GetBytes((ushort)hero.X).CopyTo(hello, 12);
             BitConverter.GetBytes((ushort)hero.Y).CopyTo(hello, 14);
-            stream.Write(Frame(hello));
+            stream.Write(RelayFeed.Frame(hello));
             var viewer = new Viewer
             {
                 Follow = hero.Id, Seeing = true,
-                Write = p => stream.Write(Frame(p)),
+                Write = p => stream.Write(RelayFeed.Frame(p)),
                 Close = () => { lock (_open) _open.Remove(s); s.Dispose(); },
             };
             _world.Viewers.Add(viewer);
@@ -304,9 +305,6 @@ public sealed class Server : IDisposable
         BitConverter.GetBytes(packet.Length - 11).CopyTo(packet, 11);
         return packet;
     }
-
-    /// <summary>A relay frame: the payload's length as 4 bytes, then the payload.</summary>
-    private static byte[] Frame(byte[] payload) => BitConverter.GetBytes(payload.Length).Concat(payload).ToArray();
 
     private uint NewToken()
     {
