@@ -11,20 +11,32 @@ using Xunit;
 [CollectionDefinition(Name, DisableParallelization = true)]
 public class SharedPictures { public const string Name = "shared pictures"; }
 
-/// <summary>One stand-in game folder for the class.</summary>
-public sealed class FramesGame : IDisposable
+/// <summary>One stand-in game folder for a test class, written once.</summary>
+public class StubFolder : IDisposable
 {
-    public readonly string Dir = Directory.CreateTempSubdirectory("frames").FullName;
-    public FramesGame() => StubGameFolder.Maker.Write(Dir);
-    public void Dispose() => Directory.Delete(Dir, true);
+    public readonly string Dir = Directory.CreateTempSubdirectory("game").FullName;
+    public StubFolder() => StubGameFolder.Maker.Write(Dir);
+    public virtual void Dispose() => Directory.Delete(Dir, true);
+}
+
+/// <summary>The built exe, started as the program is: a process of its own, since the program makes
+/// one scene, and so one MonoGame device, per process.</summary>
+public static class TerrainHostExe
+{
+    public static Process Start(IEnumerable<string> args)
+    {
+        var start = new ProcessStartInfo("dotnet") { WorkingDirectory = AppContext.BaseDirectory };
+        foreach (string a in new[] { "TerrainHost.dll" }.Concat(args)) start.ArgumentList.Add(a);
+        return Process.Start(start)!;
+    }
 }
 
 [Collection(SharedPictures.Name)]
-public class FramesTests : IClassFixture<FramesGame>
+public class FramesTests : IClassFixture<StubFolder>
 {
     private readonly string _game;
     private readonly string _log = Path.GetTempFileName();
-    public FramesTests(FramesGame g) => _game = g.Dir;
+    public FramesTests(StubFolder g) => _game = g.Dir;
 
     /// <summary>The header as the login screen maps it.</summary>
     private sealed class Screen : IDisposable
@@ -44,14 +56,14 @@ public class FramesTests : IClassFixture<FramesGame>
         return ((IPEndPoint)s.LocalEndPoint!).Port.ToString();
     }
 
-    private Task<int> Start(params string[] more) => Task.Run(() => Program.Run(
-        new[] { "--host", "127.0.0.1", "--port", ClosedPort(), "--game", _game, "--log", _log, "--w", "320", "--h", "240" }.Concat(more).ToArray()));
+    private Process Start(params string[] more) => TerrainHostExe.Start(
+        new[] { "--host", "127.0.0.1", "--port", ClosedPort(), "--game", _game, "--log", _log, "--w", "320", "--h", "240" }.Concat(more));
 
     /// <summary>Waits until the host has made the shared pictures and written its magic.</summary>
-    private Screen Open(Task<int> run)
+    private Screen Open(Process run)
     {
         Stopwatch t = Stopwatch.StartNew();
-        while (t.Elapsed.TotalSeconds < 30 && !run.IsCompleted)
+        while (t.Elapsed.TotalSeconds < 30 && !run.HasExited)
         {
             if (File.Exists(Frames.ShmPath))
             {
@@ -64,7 +76,10 @@ public class FramesTests : IClassFixture<FramesGame>
         throw new TimeoutException("the host made no shared pictures: " + File.ReadAllText(_log));
     }
 
-    private static int Finish(Task<int> run) => run.Wait(TimeSpan.FromSeconds(30)) ? run.Result : throw new TimeoutException("the run did not end");
+    private static int Finish(Process run)
+    {
+        using (run) return run.WaitForExit(30_000) ? run.ExitCode : throw new TimeoutException("the run did not end");
+    }
 
     [Fact]
     public void ASecondCopyReturnsAtOnceAndTheFirstLeavesNoFile()
@@ -80,14 +95,14 @@ public class FramesTests : IClassFixture<FramesGame>
     [Fact]
     public void TheLoginPanelClosingStopsTheRunEvenWithNoWait()
     {
-        Task<int> run = Start("--nowait");
+        Process run = Start("--nowait");
         using (Screen s = Open(run))
         {
             Assert.Equal(320, s[4]);
             Assert.Equal(240, s[8]);
-            Assert.Equal(Environment.ProcessId, s[16]);
+            Assert.Equal(run.Id, s[16]);
             Thread.Sleep(500);
-            Assert.False(run.IsCompleted);
+            Assert.False(run.HasExited);
             s[28] = 1;
             Assert.Equal(0, Finish(run));
             // The state says the writer has left.
@@ -105,7 +120,7 @@ public class FramesTests : IClassFixture<FramesGame>
     [InlineData(31_000, "no login screen has read a picture for 30 s")]
     public void TheReadersTickAgeEndsTheRunPast30Seconds(int age, string why)
     {
-        Task<int> run = Start();
+        Process run = Start();
         using (Screen s = Open(run))
         {
             // The login screen writes its TickCount as is; the age is taken unchecked, so it holds

@@ -7,20 +7,18 @@ using Xunit;
 using ZALBENEX;
 
 /// <summary>The stand-in game folder, written once for the class.</summary>
-public sealed class LibraryFolder : IDisposable
+public sealed class LibraryFolder : StubFolder
 {
-    public readonly string Dir = Directory.CreateTempSubdirectory("library").FullName;
     public readonly GameFiles Files;
     public readonly GameMap Town;
 
     public LibraryFolder()
     {
-        StubGameFolder.Maker.Write(Dir);
         Files = new GameFiles(Dir);
         Town = GameMap.Load(Files, 1002);
     }
 
-    public void Dispose() { Files.Dispose(); Directory.Delete(Dir, true); }
+    public override void Dispose() { Files.Dispose(); base.Dispose(); }
 }
 
 /// <summary>The library's jobs that read game files: files and archives, pictures, maps, the HUD, magic types,

@@ -10,16 +10,8 @@ using ZALBENEX;
 
 /// <summary>The sign-in, the watcher's link and the relay feed against the stand-in server, and
 /// the protocol's error paths against raw sockets that send what a test wants.</summary>
-public class ProtocolTests : IClassFixture<ProtocolTests.Folder>
+public class ProtocolTests : IClassFixture<StubFolder>
 {
-    /// <summary>One stand-in game folder (for the maps) shared by the class.</summary>
-    public sealed class Folder : IDisposable
-    {
-        public readonly string Dir = Directory.CreateTempSubdirectory("protocol").FullName;
-        public Folder() => StubGameFolder.Maker.Write(Dir);
-        public void Dispose() => Directory.Delete(Dir, true);
-    }
-
     private const string World = """
         [world]
         hero = 1000001
@@ -53,9 +45,10 @@ public class ProtocolTests : IClassFixture<ProtocolTests.Folder>
         health = 900
         """;
 
-    private readonly Folder _folder;
+    /// <summary>The stand-in game folder, for the maps.</summary>
+    private readonly StubFolder _folder;
 
-    public ProtocolTests(Folder folder) => _folder = folder;
+    public ProtocolTests(StubFolder folder) => _folder = folder;
 
     /// <summary>The stand-in server on a world file with the given extra [world] lines.</summary>
     private Server Start(string world = "")

@@ -14,25 +14,22 @@ using Xunit;
 using ZALBENEX;
 
 /// <summary>A stand-in game folder and the stand-in server on the shipped world, shared by the class.</summary>
-public sealed class WatchWorld : IDisposable
+public sealed class WatchWorld : StubFolder
 {
-    public readonly string Dir = Directory.CreateTempSubdirectory("watch").FullName;
     public readonly Server Server;
     public readonly string World;
     public WatchWorld()
     {
-        StubGameFolder.Maker.Write(Dir);
         // The shipped world, with the watched hero staying on his map among the others.
         World = Path.GetTempFileName();
         File.WriteAllText(World, File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "world.ini"))
             .Replace("does = jump, jump, jump, jump, turn, teleport", "does = turn"));
         Server = Server.Start(World, Dir);
     }
-    public void Dispose() { Server.Dispose(); Directory.Delete(Dir, true); File.Delete(World); }
+    public override void Dispose() { Server.Dispose(); File.Delete(World); base.Dispose(); }
 }
 
-/// <summary>TerrainHost's jobs through its own start, the built exe, against the stand-ins. Each run is
-/// a process of its own, as the program is: it makes one scene, and so one device, per process.</summary>
+/// <summary>TerrainHost's jobs through its own start, the built exe, against the stand-ins.</summary>
 [Collection(SharedPictures.Name)]
 public class WatchTests : IClassFixture<WatchWorld>
 {
@@ -41,14 +38,9 @@ public class WatchTests : IClassFixture<WatchWorld>
     private readonly string _shot = Path.ChangeExtension(Path.GetTempFileName(), ".png");
     public WatchTests(WatchWorld world) => _world = world;
 
-    private Process Start(params string[] more)
-    {
-        var start = new ProcessStartInfo("dotnet") { WorkingDirectory = AppContext.BaseDirectory };
-        // The run's own flags come first, so they win over the defaults after them.
-        foreach (string a in new[] { "TerrainHost.dll" }.Concat(more).Concat(["--game", _world.Dir, "--log", _log, "--w", "320", "--h", "240", "--nowait"]))
-            start.ArgumentList.Add(a);
-        return Process.Start(start)!;
-    }
+    // The run's own flags come first, so they win over the defaults after them.
+    private Process Start(params string[] more) =>
+        TerrainHostExe.Start(more.Concat(["--game", _world.Dir, "--log", _log, "--w", "320", "--h", "240", "--nowait"]));
 
     private int Run(params string[] more)
     {
