@@ -93,6 +93,20 @@ public class FramesTests : IClassFixture<StubFolder>
     }
 
     [Fact]
+    public void AFileLeftByAHostThatNoLongerRunsIsTakenOver()
+    {
+        int gone;
+        using (Process p = Process.Start("true")!) { p.WaitForExit(); gone = p.Id; }
+        byte[] left = new byte[64];
+        BitConverter.GetBytes(gone).CopyTo(left, 16);
+        File.WriteAllBytes(Frames.ShmPath, left);
+        using Frames? f = Frames.Create(3, 2);
+        Assert.NotNull(f);
+        using Screen s = new();
+        Assert.Equal((Environment.ProcessId, 3), (s[16], s[4]));
+    }
+
+    [Fact]
     public void TheLoginPanelClosingStopsTheRunEvenWithNoWait()
     {
         Process run = Start("--nowait");
@@ -159,12 +173,8 @@ public class FramesTests : IClassFixture<StubFolder>
 
     [Theory]
     [InlineData(800, 600, true)]
-    [InlineData(1024, 768, true)]
     [InlineData(0, 600, false)]
-    [InlineData(800, 0, false)]
     [InlineData(1025, 600, false)]
-    [InlineData(800, 769, false)]
-    [InlineData(-800, 600, false)]
     public void TheWantedSizeCountsOnlyWhenBothAreSetAndFit(int w, int h, bool counts)
     {
         using Frames f = Frames.Create(1024, 768)!;

@@ -112,10 +112,21 @@ public class WatchTests : IClassFixture<WatchWorld>
         string report = Path.GetTempFileName();
         Assert.Equal(0, Program.Run(["--selfcheck", report, "--game", _world.Dir]));
         int effects = new ModelIndex(File.ReadAllBytes(Path.Combine(_world.Dir, "ini", "c3.wdb"))).Effects.Count;
-        Assert.StartsWith($"EFFECTS: {effects} effects, ", File.ReadAllText(report));
+        Assert.Matches($@"^EFFECTS: {effects} effects, \d+ parts; model not read but file there: 0; model file missing in the game too: 0;", File.ReadAllText(report));
         Assert.Matches(@"GEAR: [1-9]\d* item x body loads, 0 threw", File.ReadAllText(report));
         Assert.Matches(@"MONSTERS: [1-9]\d* looks, 0 failed; NPCS: 2 looks, 0 failed", File.ReadAllText(report));
         Assert.True(File.Exists(report + ".gear.txt"));
+    }
+
+    [Fact]
+    public void TheSelfCheckNamesAnEffectModelThatIsThereButDoesNotRead()
+    {
+        using var game = new StubFolder();
+        string report = Path.GetTempFileName();
+        File.WriteAllText(Path.Combine(game.Dir, "c3", "effect", "ring.c3"), "broken!");
+        Assert.Equal(0, Program.Run(["--selfcheck", report, "--game", game.Dir]));
+        Assert.Matches(@"model not read but file there: [1-9]\d*; model file missing in the game too: 0;", File.ReadAllText(report));
+        Assert.Contains("model file there (c3/effect/ring.c3) but not read", File.ReadAllText(report));
     }
 
     [Fact]

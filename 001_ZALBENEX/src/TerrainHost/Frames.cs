@@ -6,6 +6,22 @@ internal sealed unsafe partial class Frames
     /// <summary>Linux has no named maps, so there the file in /dev/shm named after Name stands for it.</summary>
     internal static string ShmPath => "/dev/shm/" + Name.Substring(Name.IndexOf('\\') + 1);
 
+    /// <summary>True when the file in /dev/shm was left by a host whose process (the id at 16) no longer runs.</summary>
+    static bool HolderGone()
+    {
+        try
+        {
+            using var f = File.OpenRead(ShmPath);
+            var id = new byte[4];
+            f.Position = 16;
+            f.ReadExactly(id);
+            using var p = System.Diagnostics.Process.GetProcessById(BitConverter.ToInt32(id));
+            return p.HasExited;
+        }
+        catch (ArgumentException) { return true; }   // no process has that id
+        catch (IOException) { return false; }        // no file, or one still being made
+    }
+
     /// <summary>The login screen sets offset 28 when its panel closes.</summary>
     public bool StopAsked => Volatile.Read(ref *(int*)(_p + 28)) != 0;
 

@@ -155,7 +155,9 @@ internal sealed unsafe partial class Frames : IDisposable
     public static Frames? Create(int w, int h)
     {
         // CreateNew throws IOException when the name (on Linux, the file) already exists, taken
-        // here as another copy holding it. 2L keeps the size arithmetic in long.
+        // here as another copy holding it; a Linux file whose holder no longer runs is made anew.
+        // 2L keeps the size arithmetic in long.
+        if (!OperatingSystem.IsWindows() && HolderGone()) File.Delete(ShmPath);
         try { return new Frames(OperatingSystem.IsWindows() ? MemoryMappedFile.CreateNew(Name, Head + 2L * w * h * 4)
             : MemoryMappedFile.CreateFromFile(ShmPath, FileMode.CreateNew, null, Head + 2L * w * h * 4), w, h); }
         catch (IOException) { return null; }
