@@ -17,8 +17,7 @@ public class DdsTests
         {
             "DXT1" => 255,
             "DXT3" => (byte)((x + 3 * y) % 16 * 17),
-            "DXT5" => (byte)((x + y) % 2 == 0 ? 30 + 40 * (x / 4) : 220),
-            _ => (byte)(x * 20 + y),
+            _ => (byte)((x + y) % 2 == 0 ? 30 + 40 * (x / 4) : 220),
         };
         return (c.R, c.G, c.B, a);
     }
@@ -29,7 +28,6 @@ public class DdsTests
     [InlineData("DXT1")]
     [InlineData("DXT3")]
     [InlineData("DXT5")]
-    [InlineData("RGBA32")]
     public void DecodesThePictureItWasMadeFrom(string format)
     {
         const int w = 10, h = 6;

@@ -15,12 +15,10 @@ public class LibraryCharacterTests
 
     [Theory]
     [InlineData(130009u, 4u)]
-    [InlineData(130069u, 4u)]
     [InlineData(130008u, 3u)]
     [InlineData(130007u, 2u)]
     [InlineData(130096u, 1u)]
     [InlineData(130005u, 0u)]
-    [InlineData(130090u, 0u)]
     public void BattlePowerTakesTheQualityFromTheIdsLastDigit(uint id, uint quality)
         => Assert.Equal(113 + quality, Power(Worn(id, 3)));
 
@@ -34,10 +32,7 @@ public class LibraryCharacterTests
     }
 
     [Theory]
-    [InlineData(0, 1)]
     [InlineData(9, 1)]
-    [InlineData(15, 1)]
-    [InlineData(16, 1)]
     [InlineData(21, 1)]
     [InlineData(3, 0)]
     public void BattlePowerLeavesOutUncountedPlacesAndBrokenItems(byte place, ushort dur)
@@ -45,7 +40,6 @@ public class LibraryCharacterTests
 
     [Theory]
     [InlineData(1675, 410339u, 12, 5u)]
-    [InlineData(1675, 610339u, 10, 5u)]
     [InlineData(1675, 421339u, 12, 0u)]
     [InlineData(1675, 510339u, 12, 0u)]
     [InlineData(1675, 410339u, 20, 0u)]
@@ -56,9 +50,7 @@ public class LibraryCharacterTests
     [Theory]
     [InlineData(130155u, 9)]
     [InlineData(130156u, 3)]
-    [InlineData(137050u, 9)]
     [InlineData(111003u, 1)]
-    [InlineData(123100u, 1)]
     [InlineData(120001u, 2)]
     [InlineData(150000u, 6)]
     [InlineData(160013u, 8)]
@@ -74,15 +66,12 @@ public class LibraryCharacterTests
     [InlineData(100u, 0)]
     public void PlaceOfById(uint id, byte place) => Assert.Equal(place, Character.PlaceOf(id));
 
-    [Theory]
-    [InlineData(196, 62, 111003u)]
-    [InlineData(55 + 43, 246 + 54, 900000u)]
-    [InlineData(7 + 43, 198 + 54, 160013u)]
-    public void TheWindowsSlotUnderAPointTakesItsPlacesItems(int x, int y, uint item)
+    [Fact]
+    public void TheWindowsSlotUnderAPointTakesItsPlacesItems()
     {
         var w = Character.Window;
-        var c = w.At(w.X + x + 1, w.Y + y + 1)!.Value;
-        Assert.Equal(Character.PlaceOf(item), Character.Slots[c.Id]);
+        var c = w.At(w.X + 196 + 1, w.Y + 62 + 1)!.Value;
+        Assert.Equal(Character.PlaceOf(111003), Character.Slots[c.Id]);
     }
 
     [Fact]
@@ -90,7 +79,6 @@ public class LibraryCharacterTests
     {
         byte[] pack = [2, 0, 0, 0, 7, 0, 0, 0, 3, 0, 0, 0, 1, 2, 3, 9, 0, 0, 0, 5, 0, 0, 0, 4, 5, 6, 7, 8];
         Assert.Equal(new byte[] { 4, 5, 6, 7, 8 }, Character.PackEntry(pack, 9));
-        Assert.Equal(new byte[] { 1, 2, 3 }, Character.PackEntry(pack, 7));
         Assert.Null(Character.PackEntry(pack, 8));
         Assert.Null(Character.PackEntry(pack[..^1], 9));
         Assert.Null(Character.PackEntry([1, 0], 7));

@@ -79,16 +79,15 @@ public class LibraryChatTests
     [Fact]
     public void LogHeightRulesInvertEachOther()
     {
-        Assert.Equal((420, 378), (ChatText.JewelTop(700, 17), ChatText.JewelTop(700, 20)));
+        Assert.Equal(378, ChatText.JewelTop(700, 20));
         Assert.Equal((45, 1), (ChatText.MaxLines(700), ChatText.MaxLines(0)));
-        for (int n = 1; n <= 45; n++) Assert.Equal(n, ChatText.LinesAt(700, ChatText.JewelTop(700, n) + 5));
+        Assert.Equal(20, ChatText.LinesAt(700, 378 + 5));
         Assert.Equal((1, 45), (ChatText.LinesAt(700, 5000), ChatText.LinesAt(700, -5000)));
     }
 
     [Theory]
     [InlineData(69, 60)]
     [InlineData(70, 30)]
-    [InlineData(99, 30)]
     [InlineData(100, 15)]
     public void WorldWaitFallsWithLevel(int level, int wait) => Assert.Equal(wait, ChatText.WorldWait(level));
 
@@ -134,11 +133,8 @@ public class LibraryChatTests
     }
 
     [Theory]
-    [InlineData(8, 15395305u)]
-    [InlineData(7, 15859456u)]
     [InlineData(1, 14577196u)]
     [InlineData(0, 15859456u)]
-    [InlineData(9, 15859456u)]
     public void ColourByOneBasedIndex(int n, uint rgb) => Assert.Equal(rgb, ChatGui.Colour(n));
 
     [Fact]

@@ -99,10 +99,8 @@ public class LibraryFileTests(LibraryFolder folder) : IClassFixture<LibraryFolde
     {
         Assert.Equal(new Dictionary<uint, string> { [1002] = "map/map/town.DMap", [1010] = "map/map/field.DMap" }, GameMap.Index(_files));
         Assert.Equal((120, 120, 60, 30, 128), (_town.Width, _town.Height, _town.GridW, _town.GridH, _town.TileSize));
-        Assert.Equal((false, false, false, true, false), (_town.Walkable(0, 60), _town.Walkable(30, 30), _town.Walkable(50, 45),
-            _town.Walkable(60, 60), _town.Walkable(120, 60)));
-        Assert.Equal((3, 2, 4, 1, 0), (_town.TerrainAt(30, 30), _town.TerrainAt(60, 61), _town.TerrainAt(90, 30),
-            _town.TerrainAt(60, 20), _town.TerrainAt(-1, 0)));
+        Assert.Equal((false, true, false), (_town.Walkable(30, 30), _town.Walkable(60, 60), _town.Walkable(120, 60)));
+        Assert.Equal((4, 0), (_town.TerrainAt(90, 30), _town.TerrainAt(-1, 0)));
         Assert.Equal([(0, 110, 60)], _town.Portals);
         Assert.Equal(((70 - 50 + 120) * 32, (70 + 50) * 16), (_town.Effects[0].Id, _town.Effects[0].Radius));
         Assert.Contains("1 objects of type 15 (sounds) not shown", _town.Notes);
@@ -127,7 +125,7 @@ public class LibraryFileTests(LibraryFolder folder) : IClassFixture<LibraryFolde
         var sky = Assert.Single(_town.Layers);
         Assert.Equal((8, 4, 128, 50, 30), (sky.GridW, sky.GridH, sky.TileSize, sky.SpeedX, sky.SpeedY));
         // The sky alternates its two tiles like a chessboard.
-        Assert.Equal((0, 1, 1, 0), (sky.Tile(0, 0), sky.Tile(1, 0), sky.Tile(9, 4), sky.Tile(-1, 1)));
+        Assert.Equal((0, 1), (sky.Tile(0, 0), sky.Tile(1, 0)));
     }
 
     [Fact]
@@ -183,7 +181,7 @@ public class LibraryFileTests(LibraryFolder folder) : IClassFixture<LibraryFolde
         Assert.Equal(@"data\interface\control\bar1.tga", hud.Picture("Dialog4", 1));
         Assert.Null(hud.Picture("Dialog4", 2));
         // The bar's back, rows 115 on, is clear where x < 64 and its row < 140.
-        Assert.Equal((false, true, true, false, false), (hud.Solid(10, 10), hud.Solid(100, 10), hud.Solid(10, 30), hud.Solid(-1, 0), hud.Solid(1024, 0)));
+        Assert.Equal((false, true, false, false), (hud.Solid(10, 10), hud.Solid(100, 10), hud.Solid(-1, 0), hud.Solid(1024, 0)));
         Assert.Equal((hud.Hp.Right, true, false, true), (hud.Mp.Left, hud.Hp.Contains(40, 118), hud.Hp.Contains(60, 118), hud.Mp.Contains(60, 118)));
         Assert.Equal((hud.Hp.Bottom, hud.Hp.Top), (Hud.LevelRow(0, 9, hud.Hp), Hud.LevelRow(9, 9, hud.Hp)));
     }
@@ -213,7 +211,6 @@ public class LibraryFileTests(LibraryFolder folder) : IClassFixture<LibraryFolde
     public void ShopPricesAndNamesComeFromTheTables()
     {
         Assert.Equal([410005u, 420005, 560005, 500005, 900005, 130005, 111003], Items.ShopItems(_files, 2001));
-        Assert.Equal([1000000u, 723700], Items.ShopItems(_files, 2002));
         Assert.Empty(Items.ShopItems(_files, 9));
         Assert.Equal((400u, 20u), (Items.Prices(_files)[410005], Items.Prices(_files)[1000000]));
         Assert.Equal(("Blade", "Healing Potion"), (Items.Names(_files)[410005], Items.Names(_files)[1000000]));

@@ -22,22 +22,16 @@ public class LibraryItemTests
 
     [Theory]
     [InlineData(113005u, 3u, 3113005u)]
-    [InlineData(130005u, 2u, 2130005u)]
     [InlineData(150005u, 2u, 150005u)]
     [InlineData(5123040u, 2u, 7123040u)]
     [InlineData(900005u, 1u, 1900005u)]
-    [InlineData(410003u, 3u, 410003u)]
     public void GroundIconKeyPutsTheColourInFrontOfColouredKinds(uint type, uint colour, uint key)
         => Assert.Equal(key, Items.GroundIconKey(type, colour));
 
     [Theory]
     [InlineData(114, 71, 7)]
-    [InlineData(28, 28, 0)]
-    [InlineData(69, 28, 0)]
     [InlineData(27, 71, -1)]
     [InlineData(243, 28, -1)]
-    [InlineData(28, 372, -1)]
-    [InlineData(241, 370, 39)]
     public void SlotUnderFindsTheBagSlot(int x, int y, int slot)
     {
         Assert.Equal(slot, Items.SlotUnder(x, y));

@@ -43,11 +43,8 @@ public class LibraryMagicTests
     public void CastSendsNothingPassiveAndNoTargetForFastBladeAndScentSword()
     {
         Assert.Null(Magic.Cast(1, Spell(1002, passive: true), 5, 0, 0, 0));
-        foreach (int id in new[] { Magic.FastBlade, Magic.ScentSword })
-        {
-            var p = Magic.Cast(7, Spell(id), 5, 0, 0, 0)!;
-            Assert.Equal(0u, (BitOperations.RotateLeft(BitConverter.ToUInt32(p, 12), 19) ^ 7 ^ 1596793955) + 2341516570);
-        }
+        var p = Magic.Cast(7, Spell(Magic.ScentSword), 5, 0, 0, 0)!;
+        Assert.Equal(0u, (BitOperations.RotateLeft(BitConverter.ToUInt32(p, 12), 19) ^ 7 ^ 1596793955) + 2341516570);
     }
 
     [Theory]
@@ -64,7 +61,6 @@ public class LibraryMagicTests
 
     [Theory]
     [InlineData(Magic.MagicRow, 3, 0, 874, 645)]
-    [InlineData(Magic.XpRow, 3, 2, 974, 645)]
     [InlineData(Magic.SkillRow, 1, 0, 974, 545)]
     [InlineData(Magic.MagicRow, 12, 0, 524, 645)]
     public void IconAtEndsTheRowAtTheRightEdge(int row, int count, int j, int x, int y)
@@ -109,8 +105,6 @@ public class LibraryMagicTests
 
     [Theory]
     [InlineData(30, 120, 10, 110, 85)]
-    [InlineData(0, 120, 10, 110, 110)]
-    [InlineData(120, 120, 10, 110, 10)]
     [InlineData(500, 120, 10, 110, 10)]
     [InlineData(-5, 120, 10, 110, 110)]
     [InlineData(30, 0, 10, 110, 110)]

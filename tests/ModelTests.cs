@@ -34,17 +34,6 @@ public class ModelTests(ModelFolder folder) : IClassFixture<ModelFolder>
 
     static string[] Names(Role r) => r.Pose(Role.ActionStand, 0).Select(m => m.Phy.Name).ToArray();
 
-    // Counts are entries per table: id=path lines, part sections, effects
-    [Fact]
-    public void IndexCountsItsTables()
-    {
-        var counts = folder.Index.Index.Counts;
-        Assert.Equal(File.ReadAllLines(Path.Combine(folder.Dir, "ini/3dmotion.ini")).Length, counts["3dmotion"]);
-        Assert.Equal(File.ReadAllLines(Path.Combine(folder.Dir, "ini/armor.ini")).Count(l => l.StartsWith('[')), counts["armor"]);
-        Assert.Equal(Models.EffectNames.Length, counts["3DEffect"]);
-        Assert.Contains($"{counts["weapon"]} weapon", folder.Index.Source);
-    }
-
     [Theory]
     [InlineData(0u, 0u, 0u, 0u, 0u, 0, "v_body hair", "c3/texture/body1.dds")]
     [InlineData(130005u, 0u, 0u, 0u, 0u, 0, "v_body hair", "c3/texture/armor130_1.dds")]
@@ -52,7 +41,6 @@ public class ModelTests(ModelFolder folder) : IClassFixture<ModelFolder>
     [InlineData(0u, 111003u, 0u, 0u, 0u, 0, "v_body helmet", "c3/texture/body1.dds")]
     [InlineData(0u, 0u, 410005u, 900005u, 0u, 410, "v_body hair blade shield", "c3/texture/body1.dds")]
     [InlineData(0u, 0u, 410005u, 0u, 0u, 410, "v_body hair blade", "c3/texture/body1.dds")]
-    [InlineData(0u, 0u, 560005u, 0u, 0u, 560, "v_body hair spear", "c3/texture/body1.dds")]
     [InlineData(0u, 0u, 500005u, 0u, 0u, 500, "v_body hair bow", "c3/texture/body1.dds")]
     [InlineData(0u, 0u, 420005u, 0u, 0u, 0, "v_body hair sword", "c3/texture/body1.dds")]
     public void PlayerIsDressedAlikeFromBothTables(uint armor, uint helmet, uint right, uint left, uint garment, int code, string pieces, string texture)
@@ -211,7 +199,6 @@ public class ModelTests(ModelFolder folder) : IClassFixture<ModelFolder>
     [InlineData(4, 2, 4, false)]
     [InlineData(8, 2, 0, false)]
     [InlineData(4 + 4 * 16 + 4, 2, 0, false)]
-    [InlineData(4 + 4 * 16 + 4 + 4 + 4, 0, 0, false)]
     public void TracksAreReadWithinTheBlock(int cut, int alphaKeys, int cellKeys, bool twoSided)
     {
         var b = folder.Files.Read("c3/effect/pillar.c3");

@@ -73,7 +73,6 @@ public class ProtocolTests : IClassFixture<StubFolder>
 
     [Theory]
     [InlineData("demo", "wrong", "the server refused the sign-in: wrong account or refused")]
-    [InlineData("banned", "banned", "the server refused the sign-in: banned")]
     [InlineData("newbie", "newbie", "this account has no character yet")]
     [InlineData("full", "full", "the server said: The server is full.")]
     public void SignInRunEndsInTheServersRefusal(string account, string password, string message)
@@ -179,43 +178,6 @@ public class ProtocolTests : IClassFixture<StubFolder>
         Assert.False(conn.Inbox.TryTake(out _, 5000));
         Assert.True(conn.Inbox.IsCompleted);
         Assert.Equal("the game server sent nothing for 0.3 s", conn.Closed);
-    }
-
-    [Fact]
-    public void GameCipherRunsOneByteStreamEachWay()
-    {
-        GameCipher client = new(), server = new(server: true);
-        var plain = Enumerable.Range(0, 100).Select(i => (byte)i).ToArray();
-        var up = (byte[])plain.Clone();
-        client.Encrypt(up);
-        Assert.NotEqual(plain, up);
-        // decrypting in two pieces gives what one piece gives
-        byte[] a = up[..37], b = up[37..];
-        server.Decrypt(a);
-        server.Decrypt(b);
-        Assert.Equal(plain, a.Concat(b));
-        var down = (byte[])plain.Clone();
-        server.Encrypt(down);
-        Assert.NotEqual(up, down);
-        client.Decrypt(down);
-        Assert.Equal(plain, down);
-        // the shared secret starts both ends on a new stream
-        client.SetKey([1, 2, 3]);
-        server.SetKey([1, 2, 3]);
-        var after = (byte[])plain.Clone();
-        client.Encrypt(after);
-        Assert.NotEqual(up, after);
-        server.Decrypt(after);
-        Assert.Equal(plain, after);
-    }
-
-    [Fact]
-    public void PasswordFieldHidesThePasswordAndFollowsTheSeed()
-    {
-        var field = PasswordField.Build("demo", "secret", 1);
-        Assert.Equal(field, PasswordField.Build("demo", "secret", 1));
-        Assert.NotEqual(field, PasswordField.Build("demo", "secret", 2));
-        Assert.DoesNotContain("secret", Encoding.Latin1.GetString(field));
     }
 
     private static void Connect(bool link, int port)

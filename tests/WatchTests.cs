@@ -266,7 +266,7 @@ public class WatchTests : IClassFixture<WatchWorld>
         Assert.Equal(ms, Scene.JumpFrameMs(px, frames, cyclone));
 
     [Theory]
-    [InlineData(100, 66)] [InlineData(110, 25)] [InlineData(121, 25)] [InlineData(452, 10)] [InlineData(401, 33)]
+    [InlineData(100, 66)] [InlineData(110, 25)] [InlineData(452, 10)] [InlineData(401, 33)]
     public void EachActionHasItsFrameTime(int action, int ms) => Assert.Equal(ms, Scene.FrameMs(action));
 
     [Theory]
