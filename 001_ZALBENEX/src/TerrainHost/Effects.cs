@@ -130,14 +130,17 @@ internal sealed class EffectBook
         if (_models.TryGetValue(obj, out var m)) return m;
         try
         {
-            if (_tables.Index?.Path("3deffectobj", obj) is { } p)
-                m = _tables.Files.Read(p.Replace('\\', '/').ToLowerInvariant()) is { } b ? EffectModel.Parse(b) : null;
+            if (ModelPath(obj) is { } p)
+                m = _tables.Files.Read(p) is { } b ? EffectModel.Parse(b) : null;
             else m = null;
         }
         catch (Exception e) { Log.Line($"effect part {obj}: {e.Message}"); m = null; }
         // Stores null as well, so a missing or unparsable part is tried only once.
         return _models[obj] = m;
     }
+
+    /// <summary>An effect part's model file as the game folder names it: 3deffectobj's path, lower-cased with '/'.</summary>
+    public string? ModelPath(uint obj) => _tables.Index?.Path("3deffectobj", obj)?.Replace('\\', '/').ToLowerInvariant();
 
     public string? TexturePath(uint id) =>
         (id & SimpleKey) != 0 ? _simpleTex.GetValueOrDefault(id) : _tables.TexturePath(id)?.Replace('\\', '/').ToLowerInvariant();

@@ -36,7 +36,7 @@ internal static class SelfCheck
             parts++;
             if (book.Model(part.Obj) == null)
             {
-                string? path = idx.Path("3deffectobj", part.Obj)?.Replace('\\', '/').ToLowerInvariant();
+                string? path = book.ModelPath(part.Obj);
                 // Counted as unread only when the file itself reads, so reader failures stay apart
                 // from data the game never shipped.
                 if (path != null && files.Read(path) != null) { badEffect++; modelsMissing.Add($"  effect '{id}' part obj {part.Obj}: model file there ({path}) but not read"); }
