@@ -185,7 +185,7 @@ public class WatchTests : IClassFixture<WatchWorld>
         {
             using Socket s = listener.AcceptSocket();
             var hello = new byte[16];
-            Encoding.ASCII.GetBytes("CTR1").CopyTo(hello, 0);
+            Encoding.ASCII.GetBytes(RelayFeed.Magic).CopyTo(hello, 0);
             BitConverter.GetBytes(1002u).CopyTo(hello, 4);
             BitConverter.GetBytes(1000001u).CopyTo(hello, 8);
             BitConverter.GetBytes((ushort)60).CopyTo(hello, 12);

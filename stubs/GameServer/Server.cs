@@ -98,11 +98,7 @@ public sealed class Server : IDisposable
         var stream = new NetworkStream(s);
         var cipher = new AuthCipher(server: true);
         int seed = RandomNumberGenerator.GetInt32(int.MaxValue);
-        var hello = new byte[8];
-        BitConverter.GetBytes((ushort)8).CopyTo(hello, 0);
-        BitConverter.GetBytes((ushort)1059).CopyTo(hello, 2);
-        BitConverter.GetBytes(seed).CopyTo(hello, 4);
-        Write(stream, cipher, hello);
+        Write(stream, cipher, SignIn.Packet(1059, BitConverter.GetBytes(seed)));
 
         var ask = Read(stream, cipher, 8);
         ushort type = BitConverter.ToUInt16(ask, 2);
@@ -115,9 +111,7 @@ public sealed class Server : IDisposable
                 hero = (Being)_world.Things[_world.Hero];
                 if (_world.Watchers) _tokens[token = NewToken()] = null;
             }
-            var answer = new byte[40];
-            BitConverter.GetBytes((ushort)40).CopyTo(answer, 0);
-            BitConverter.GetBytes((ushort)8087).CopyTo(answer, 2);
+            var answer = SignIn.Packet(8087, new byte[36]);
             BitConverter.GetBytes(token).CopyTo(answer, 4);
             BitConverter.GetBytes(hero.Map).CopyTo(answer, 8);
             BitConverter.GetBytes(GamePort).CopyTo(answer, 12);
@@ -143,9 +137,7 @@ public sealed class Server : IDisposable
                 result = account.Banned ? 12u : 2u;
                 if (result == 2) _tokens[granted = NewToken()] = account.Name;
             }
-        var reply = new byte[52];
-        BitConverter.GetBytes((ushort)52).CopyTo(reply, 0);
-        BitConverter.GetBytes((ushort)1055).CopyTo(reply, 2);
+        var reply = SignIn.Packet(1055, new byte[48]);
         BitConverter.GetBytes(granted).CopyTo(reply, 4);
         BitConverter.GetBytes(result).CopyTo(reply, 8);
         BitConverter.GetBytes(GamePort).CopyTo(reply, 12);
@@ -267,7 +259,7 @@ public sealed class Server : IDisposable
         {
             var hero = (Being)_world.Things[_world.Hero];
             var hello = new byte[16];
-            Encoding.ASCII.GetBytes("CTR1").CopyTo(hello, 0);
+            Encoding.ASCII.GetBytes(RelayFeed.Magic).CopyTo(hello, 0);
             BitConverter.GetBytes(hero.Map).CopyTo(hello, 4);
             BitConverter.GetBytes(hero.Id).CopyTo(hello, 8);
             BitConverter.GetBytes((ushort)hero.X).CopyTo(hello, 12);
