@@ -80,8 +80,8 @@ public class LibraryMagicTests
     [Fact]
     public void ReadSpellTakesSlotMagicAndTarget()
     {
-        byte[] d = [0, 0, 0, 0, 9, 0, 0, 0, 3, 1, 45, 0];
-        Assert.Equal((259, 45, 9u), Magic.ReadSpell(d));
+        byte[] d = [0, 0, 0, 0, 9, 0, 0, 0, 3, 1, 0x15, 4];
+        Assert.Equal((259, Magic.FastBlade, 9u), Magic.ReadSpell(d));
         Assert.Null(Magic.ReadSpell(d[..11]));
     }
 

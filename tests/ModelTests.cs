@@ -153,10 +153,25 @@ public class ModelTests(ModelFolder folder) : IClassFixture<ModelFolder>
         Assert.Equal(plain.Phys.Select(p => p.Name), Role.InPlainOrder(armour, plain).Phys.Select(p => p.Name));
         var blade = Read("c3/weapon/410005.c3");
         Assert.Same(blade, Role.InPlainOrder(blade, plain));
+        // two body pieces: each is taken once, in the model's own order
+        C3File Of(params string[] names) { var f = new C3File(); foreach (var n in names) f.Phys.Add(new C3Phy { Name = n }); return f; }
+        var split = Of("v_armet", "v_body0", "v_body1");
+        Assert.Equal(["v_body0", "v_body1", "v_armet"], Role.InPlainOrder(split, Of("v_body0", "v_body1", "v_armet")).Phys.Select(p => p.Name));
         // so the armour's pieces take the body's tracks: its points are the bare body's
         var bare = Role.Load(folder.Index, 1001, 0);
         var armoured = Role.Load(folder.Index, 1001, 0, new Gear(130005, 0, 0, 0));
         Assert.Equal(bare.Points(401, 5).OrderBy(p => p.Key), armoured.Points(401, 5).OrderBy(p => p.Key));
+    }
+
+    [Fact]
+    public void AWeaponIdWithAMillionsDigitStillTakesItsSoul()
+    {
+        // weapon 1410005 (a 4xxxxx blade) in the right hand at 54, soul 360001 (kind 15) at 62
+        var record = new byte[192];
+        BitConverter.GetBytes(1410005u).CopyTo(record, 54);
+        BitConverter.GetBytes(360001u).CopyTo(record, 62);
+        var g = GearParts.From(record, new GearBook(folder.Files), 1);
+        Assert.Equal(360001u, g.ShownR);
     }
 
     [Fact]

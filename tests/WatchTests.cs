@@ -184,17 +184,22 @@ public class WatchTests : IClassFixture<WatchWorld>
         Task.Run(() =>
         {
             using Socket s = listener.AcceptSocket();
-            var hello = new byte[16];
-            Encoding.ASCII.GetBytes(RelayFeed.Magic).CopyTo(hello, 0);
-            BitConverter.GetBytes(1002u).CopyTo(hello, 4);
-            BitConverter.GetBytes(1000001u).CopyTo(hello, 8);
-            BitConverter.GetBytes((ushort)60).CopyTo(hello, 12);
-            BitConverter.GetBytes((ushort)52).CopyTo(hello, 14);
-            s.Send(new[] { hello }.Concat(packets).SelectMany(RelayFeed.Frame).ToArray());
+            s.Send(new[] { Hello() }.Concat(packets).SelectMany(RelayFeed.Frame).ToArray());
             Thread.Sleep(10_000);
             listener.Stop();
         });
         return "127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port;
+    }
+
+    private static byte[] Hello()
+    {
+        var hello = new byte[16];
+        Encoding.ASCII.GetBytes(RelayFeed.Magic).CopyTo(hello, 0);
+        BitConverter.GetBytes(1002u).CopyTo(hello, 4);
+        BitConverter.GetBytes(1000001u).CopyTo(hello, 8);
+        BitConverter.GetBytes((ushort)60).CopyTo(hello, 12);
+        BitConverter.GetBytes((ushort)52).CopyTo(hello, 14);
+        return hello;
     }
 
     private static byte[] Packet(ushort id, int length, params (int At, object Value)[] fields)
@@ -224,6 +229,7 @@ public class WatchTests : IClassFixture<WatchWorld>
         string relay = Scripted(
             Spawn(ann, "Ann", 60, 52, 0), Spawn(bob, "Bob", 61, 52, 6), Spawn(2000003, "Cut", 62, 52, 0, 85),
             Packet(1022, 27, (8, ann), (12, bob)),              // too short to read: passed over
+            Packet(10010, 26, (4, bob), (20, (ushort)156)),     // a dash with no target cell: passed over
             Blow(ann, bob, 10),                                  // Bob faces the blow: front
             Turn(bob, 4), Blow(ann, bob, 10),                    // the blow on his right flank
             Turn(bob, 0), Blow(ann, bob, 10),                    // on his left flank
@@ -256,6 +262,32 @@ public class WatchTests : IClassFixture<WatchWorld>
         int dark = log.IndexOf("far move: faded out"), field = log.IndexOf("map 1010: 120x120"), bob = log.IndexOf("'Bob'");
         Assert.True(dark > 0 && dark < field && field < bob, log);
         Assert.Contains("camera at 60,60; 1 in view", log);
+    }
+
+    [Fact]
+    public void AFeedThatClosesMidFadeLeavesNoFadeNorHeldPacketsToTheNextWatch()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        Task.Run(() =>
+        {
+            // the first feed closes 0.2 s into the fade of the watched one's far move
+            using (Socket first = listener.AcceptSocket())
+            {
+                first.Send(RelayFeed.Frame(Hello()));
+                while (!File.ReadAllText(_log).Contains("map 1002: ")) Thread.Sleep(50);
+                first.Send(RelayFeed.Frame(Packet(10010, 28, (4, 1000001u), (8, 1010u), (20, (ushort)86), (24, (ushort)60), (26, (ushort)60))));
+                Thread.Sleep(200);
+            }
+            using Socket again = listener.AcceptSocket();
+            again.Send(new[] { Hello(), Spawn(2000002, "Bob", 61, 52, 0) }.SelectMany(RelayFeed.Frame).ToArray());
+            Thread.Sleep(10_000);
+            listener.Stop();
+        });
+        Assert.Equal(0, Run("--relay", "127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port, "--shot", _shot, "--after", "2"));
+        string second = Log[Log.IndexOf("stopped watching: the connection closed")..];
+        Assert.DoesNotContain("far move", second);
+        Assert.Contains("camera at 60,52; 1 in view", second);
     }
 
     [Theory]

@@ -147,7 +147,7 @@ internal sealed class GearParts
                 case 370: return 17;
                 case 380: return 18;
             }
-            return (id % 10000000 / 100000) switch
+            return (id % 1000000 / 100000) switch
             {
                 4 or 6 => 4,
                 5 => 5,

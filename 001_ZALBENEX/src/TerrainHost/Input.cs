@@ -249,11 +249,13 @@ internal sealed class Link : IDisposable
         { NoDelay = true, ReceiveTimeout = TimeoutMs, SendTimeout = TimeoutMs };
         // Waiting on the task bounds name lookup and connect, which ReceiveTimeout and SendTimeout
         // do not cover.
-        if (!s.ConnectAsync(host, port).Wait(TimeoutMs))
+        // On a timeout or a failed connect the socket is disposed before throwing.
+        try
         {
-            s.Dispose();
-            throw new TimeoutException($"no answer from {host}:{port}");
+            if (!s.ConnectAsync(host, port).Wait(TimeoutMs))
+                throw new TimeoutException($"no answer from {host}:{port}");
         }
+        catch { s.Dispose(); throw; }
         return s;
     }
 

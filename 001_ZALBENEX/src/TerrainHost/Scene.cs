@@ -150,8 +150,10 @@ internal sealed class Scene : IDisposable {
 
   public string Watch(Link link, Frames frames, ref bool consumerSeen, Stopwatch started)
   {
-    // Each watch starts empty apart from the model and picture caches.
-    _others.Clear(); _groundFx.Clear(); _flights.Clear(); _shots.Clear(); _fixtures.Clear(); _traps.Clear(); _ground.Clear();
+    // Each watch starts empty apart from the model and picture caches, with no fade under way.
+    _others.Clear(); _groundFx.Clear(); _flights.Clear(); _shots.Clear(); _traps.Clear(); _ground.Clear();
+    foreach (uint id in _fixtures.Keys.ToList()) Unfix(id);
+    _held.Clear(); _fadeOut = _fadeIn = -1;
     _hx = link.X; _hy = link.Y;
     _camSet = false;
     LoadMap(link.MapId);
@@ -390,7 +392,8 @@ internal sealed class Scene : IDisposable {
             // A teleport loads the new map, clears everything shown, and lets the camera snap to
             // the new cell.
             LoadMap(U32(b, 8));
-            _others.Clear(); _groundFx.Clear(); _flights.Clear(); _shots.Clear(); _fixtures.Clear(); _traps.Clear(); _ground.Clear();
+            _others.Clear(); _groundFx.Clear(); _flights.Clear(); _shots.Clear(); _traps.Clear(); _ground.Clear();
+            foreach (uint id in _fixtures.Keys.ToList()) Unfix(id);
             _hx = U16(b, 24); _hy = U16(b, 26);
             _camSet = false;
           }
@@ -406,7 +409,8 @@ internal sealed class Scene : IDisposable {
           Jump(who, U16(b, 8), U16(b, 10), b.Length < 28 ? 0 : U16(b, 24), b.Length < 28 ? 0 : U16(b, 26));
           return;
         }
-        if (kind == ActionQueryShift) { Dash(who, U16(b, 24), U16(b, 26)); return; }
+        // The dash's target cell comes only with 28 bytes; a shorter dash is passed over.
+        if (kind == ActionQueryShift) { if (b.Length >= 28) Dash(who, U16(b, 24), U16(b, 26)); return; }
         // Only the low three bits hold the facing.
         if (kind == 79 && _others.TryGetValue(who, out var turned)) { turned.Facing = U16(b, 22) & 7; return; }
         if (kind == 81 && _others.TryGetValue(who, out var posing))
@@ -2316,6 +2320,8 @@ internal sealed class Scene : IDisposable {
   {
     foreach (var t in _textures.Values) t.tex?.Dispose();
     foreach (var t in _names.Values) t?.Dispose();
+    foreach (var t in _guildLines.Values) t?.Dispose();
+    _black?.Dispose();
     _text?.Dispose();
     _rt.Dispose(); _fx.Dispose(); _batch.Dispose(); _dev.Dispose(); _game.Dispose(); _files.Dispose();
   }

@@ -115,7 +115,7 @@ public static class Magic
 
     /// <summary>Slot, magic id and target out of a spell record; null when shorter than 12 bytes.</summary>
     public static (int Slot, int Id, uint Target)? ReadSpell(byte[] d) =>
-        d.Length < 12 ? null : (BitConverter.ToUInt16(d, 8), d[10], BitConverter.ToUInt32(d, 4));
+        d.Length < 12 ? null : (BitConverter.ToUInt16(d, 8), BitConverter.ToUInt16(d, 10), BitConverter.ToUInt32(d, 4));
 
     /// <summary>A cast result: the caster, four 16-bit sheet and frame fields, and the targets that
     /// follow the count at offset 16 in 32-byte records.</summary>

@@ -151,7 +151,8 @@ public sealed class Role
         // pieces.
         if (got.SequenceEqual(have) || !got.Order().SequenceEqual(have.Order())) return model;
         var o = new C3File();
-        foreach (string name in have) o.Phys.Add(model.Phys[got.IndexOf(name)]);
+        // Each piece is taken once, so the model's body pieces keep their own order.
+        foreach (string name in have) { int i = got.IndexOf(name); o.Phys.Add(model.Phys[i]); got[i] = ""; }
         o.Motions.AddRange(model.Motions);
         return o;
     }

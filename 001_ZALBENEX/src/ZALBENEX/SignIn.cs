@@ -458,8 +458,9 @@ public static class SignIn
     {
         var s = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp)
         { NoDelay = true, ReceiveTimeout = TimeoutMs, SendTimeout = TimeoutMs };
-        // IPv4 only. On timeout the socket is disposed before throwing.
-        if (!s.ConnectAsync(host, port).Wait(TimeoutMs)) { s.Dispose(); throw new TimeoutException($"no answer from {host}:{port}"); }
+        // IPv4 only. On a timeout or a failed connect the socket is disposed before throwing.
+        try { if (!s.ConnectAsync(host, port).Wait(TimeoutMs)) throw new TimeoutException($"no answer from {host}:{port}"); }
+        catch { s.Dispose(); throw; }
         return s;
     }
 

@@ -12,18 +12,23 @@ public sealed class Wdf : IDisposable
     public Wdf(string path, bool anyMagic = false)
     {
         _file = File.OpenRead(path);
-        Span<byte> header = stackalloc byte[12];
-        _file.ReadExactly(header);
-        // The header holds the magic, the entry count and the index offset; anyMagic skips the
-        // magic check.
-        if (!anyMagic && BitConverter.ToUInt32(header) != 0x57444650) throw new InvalidDataException(path + " is not a WDF archive");
-        uint count = BitConverter.ToUInt32(header[4..]), indexStart = BitConverter.ToUInt32(header[8..]);
-        // Index entries are 16 bytes: id, offset, size, and a fourth word that is not read.
-        var entries = new byte[(int)count * 16];
-        _file.Position = indexStart; _file.ReadExactly(entries);
-        // On a duplicate id the later entry wins.
-        for (int e = 0; e < (long)count; e++) _index[BitConverter.ToUInt32(entries, e * 16)] =
-            (BitConverter.ToUInt32(entries, e * 16 + 4), BitConverter.ToUInt32(entries, e * 16 + 8));
+        // A file that is not a whole archive is closed again before the error goes on.
+        try
+        {
+            Span<byte> header = stackalloc byte[12];
+            _file.ReadExactly(header);
+            // The header holds the magic, the entry count and the index offset; anyMagic skips the
+            // magic check.
+            if (!anyMagic && BitConverter.ToUInt32(header) != 0x57444650) throw new InvalidDataException(path + " is not a WDF archive");
+            uint count = BitConverter.ToUInt32(header[4..]), indexStart = BitConverter.ToUInt32(header[8..]);
+            // Index entries are 16 bytes: id, offset, size, and a fourth word that is not read.
+            var entries = new byte[(int)count * 16];
+            _file.Position = indexStart; _file.ReadExactly(entries);
+            // On a duplicate id the later entry wins.
+            for (int e = 0; e < (long)count; e++) _index[BitConverter.ToUInt32(entries, e * 16)] =
+                (BitConverter.ToUInt32(entries, e * 16 + 4), BitConverter.ToUInt32(entries, e * 16 + 8));
+        }
+        catch { _file.Dispose(); throw; }
     }
 
     public byte[] Read(uint id)
