@@ -7,7 +7,7 @@ namespace ZALBENEX;
 // through StbImageSharp
 public static partial class Dds
 {
-    public static (int w, int h, byte[] bgra) DecodeAny(byte[] d)
+    public static (int w, int h, byte[] rgba) DecodeAny(byte[] d)
     {
         // Anything without the "DDS " magic goes to StbImageSharp, asked for four bytes per pixel.
         if (d.Length >= 4 && d[0] == 'D' && d[1] == 'D' && d[2] == 'S' && d[3] == ' ') return Decode(d);
@@ -15,7 +15,7 @@ public static partial class Dds
         return (img.Width, img.Height, img.Data);
     }
 
-    public static (int w, int h, byte[] bgra) Decode(byte[] d)
+    public static (int w, int h, byte[] rgba) Decode(byte[] d)
     {
         if (d.Length < 128 || Encoding.ASCII.GetString(d, 0, 4) != "DDS ") throw new InvalidDataException("not a DDS file");
         int h = BitConverter.ToInt32(d, 12), w = BitConverter.ToInt32(d, 16);
