@@ -69,21 +69,21 @@ public sealed class C3Phy
         phy.Init = ReadMatrix(c[p..]);
         // The tracks begin after the 64-byte bind matrix and the 4-byte grid count.
         long anim = p + 64 + 4;
-        long bom = c.Length;
+        long end = c.Length;
         // The grid is read only if its 4 bytes fit. Zero or a negative value becomes 1.
-        if(p + 68 <= bom) phy.Grid = Math.Max(1, BitConverter.ToInt32(c[(p + 64)..]));
+        if(p + 68 <= end) phy.Grid = Math.Max(1, BitConverter.ToInt32(c[(p + 64)..]));
         // The tracks come in this order. Each is an i32 count followed by 16-byte keys of int,
         // float, int, int.
         foreach(var track in new[] { phy.AlphaKeys, phy.DrawKeys, phy.CellKeys })
         {
             // A missing count leaves this track and the later ones empty. Data from here on is
             // optional, while truncation before the bind matrix throws from the span slicing.
-            if(anim < 0 || anim + 4 > bom) break;
+            if(anim < 0 || anim + 4 > end) break;
             int n = BitConverter.ToInt32(c[(int)anim..]);
             // Keys that do not fit leave the track empty, but anim still advances past them, so
             // the bounds tests fail for the rest. A negative count can move anim backwards, which
             // the anim < 0 tests catch.
-            if(n > 0 && anim + 4 + 16L * n <= bom)
+            if(n > 0 && anim + 4 + 16L * n <= end)
                 for(int k = 0; k < n; k++)
                 {
                     var e = c[(int)(anim + 4 + k * 16)..];
@@ -92,12 +92,12 @@ public sealed class C3Phy
             anim += 4 + 16L * n;
         }
         // An optional 12-byte record of the tag and two floats. The 2SID tag may follow it.
-        if(anim >= 0 && anim + 12 <= bom && c.Slice((int)anim, 4).SequenceEqual("STEP"u8))
+        if(anim >= 0 && anim + 12 <= end && c.Slice((int)anim, 4).SequenceEqual("STEP"u8))
         {
             phy.Step = new Vector2(BitConverter.ToSingle(c[(int)(anim + 4)..]), BitConverter.ToSingle(c[(int)(anim + 8)..]));
             anim += 12;
         }
-        phy.TwoSided = anim >= 0 && anim + 4 <= bom && c.Slice((int)anim, 4).SequenceEqual("2SID"u8);
+        phy.TwoSided = anim >= 0 && anim + 4 <= end && c.Slice((int)anim, 4).SequenceEqual("2SID"u8);
         return phy;
     }
 
@@ -239,7 +239,7 @@ public sealed class C3Motion
                         var q = c[p..];
                         // The quaternion floats are in x, y, z, w order. Setting Translation
                         // afterwards fills the fourth row.
-                        var m = Matrix4x4.CreateFromQuaternion(new System.Numerics.Quaternion(BitConverter.ToSingle(q), BitConverter.ToSingle(q[4..]), BitConverter.ToSingle(q[8..]), BitConverter.ToSingle(q[12..])));
+                        var m = Matrix4x4.CreateFromQuaternion(new Quaternion(BitConverter.ToSingle(q), BitConverter.ToSingle(q[4..]), BitConverter.ToSingle(q[8..]), BitConverter.ToSingle(q[12..])));
                         m.Translation = new Vector3(BitConverter.ToSingle(q[16..]), BitConverter.ToSingle(q[20..]), BitConverter.ToSingle(q[24..]));
                         bones[b] = m; p += 28;
                     }

@@ -57,8 +57,7 @@ public static class Character
     /// <summary>The equip place of an item id (0 if it is not worn).</summary>
     public static byte PlaceOf(uint id) => id switch
     {
-        >= 130155 and <= 130155 or >= 131155 and <= 131155 or
-        >= 133155 and <= 133155 or >= 134155 and <= 134155
+        130155 or 131155 or 133155 or 134155
         or >= 137000 and <= 137070 => 9,
         >= 111003 and <= 118999
         or >= 123000 and <= 123309 or >= 141003 and <= 145339 => 1,
@@ -72,7 +71,7 @@ public static class Character
         >= 201003 and <= 201009 => 10,
         >= 181000 and <= 199999 => 9,
         >= 202003 and <= 202009 => 11,
-        >= 300000 and <= 300000 => 12,
+        300000 => 12,
         >= 350001 and <= 380150 => 15,
         >= 2100025 and <= 2100095 => 7,
         _ => 0,

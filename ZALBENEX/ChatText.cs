@@ -43,10 +43,10 @@ public static class ChatText
         return ReplaceFirst(ReplaceFirst(ReplaceFirst(Ms(WorldWaitTip2, left), "%d", "100"), "%d", (fastest / 60).ToString()), "%d", (fastest % 60).ToString());
     }
 
-    public static string ReplaceFirst(string s, string what, string @with)
+    public static string ReplaceFirst(string s, string what, string replacement)
     {
         int at = s.IndexOf(what, StringComparison.Ordinal);
-        return at >= 0 ? s[..at] + @with + s[(at + what.Length)..] : s;
+        return at >= 0 ? s[..at] + replacement + s[(at + what.Length)..] : s;
     }
 
     // where each notice type is shown

@@ -171,11 +171,11 @@ public sealed class GameMap
 	public static GameMap Load(GameFiles files, uint id)
 	{
 		var index = Index(files);
-		if (!index.TryGetValue(id, out string? pul))
+		if (!index.TryGetValue(id, out string? path))
 			throw new InvalidDataException($"map {id} is not in ini/GameMap.dat");
 		// the loose .DMap, and failing that the .7z of the same name
-		byte[] d = files.Read(Path.ChangeExtension(pul, ".DMap"))
-			?? Packed(files, Path.ChangeExtension(pul, ".7z"), id);
+		byte[] d = files.Read(Path.ChangeExtension(path, ".DMap"))
+			?? Packed(files, Path.ChangeExtension(path, ".7z"), id);
 		string puzzle = Text(d, 8, 260);
 		int width = BitConverter.ToInt32(d, 268), height = BitConverter.ToInt32(d, 272);
 		if (width <= 0 || width > 4096 || height <= 0 || height > 4096)
@@ -250,24 +250,24 @@ public sealed class GameMap
 			// Record layout: speeds at +8 and +12, then the puzzle name in the 260 bytes from +24,
 			// 284 bytes in all.
 			int speedX = BitConverter.ToInt32(d, p + 8), speedY = BitConverter.ToInt32(d, p + 12);
-			string topoL = Text(d, p + 24, 260);
-			if (topoL.Length == 0) continue;
+			string puzzle = Text(d, p + 24, 260);
+			if (puzzle.Length == 0) continue;
 			if (speedX is < 0 or > 100 || speedY is < 0 or > 100)
-				Notes.Add($"background layer {topoL}: follow speed {speedX}/{speedY} is not 0-100, left out");
+				Notes.Add($"background layer {puzzle}: follow speed {speedX}/{speedY} is not 0-100, left out");
 			else
 				try
 				{
-					var (gw, gh, tile, grid, paths, _) = ReadPuzzle(files, id, topoL);
+					var (gw, gh, tile, grid, paths, _) = ReadPuzzle(files, id, puzzle);
 					Layers.Add(new MapLayer(gw, gh, tile, grid, paths, speedX, speedY));
 				}
-				catch (Exception e) { Notes.Add($"background layer {topoL} not read: {e.GetType().Name}"); }
+				catch (Exception e) { Notes.Add($"background layer {puzzle} not read: {e.GetType().Name}"); }
 		}
 	}
 
 	/// The first .DMap inside a map's .7z.
 	internal static byte[] Packed(GameFiles files, string name, uint id)
 	{
-		using SharpCompress.Archives.SevenZip.SevenZipArchive a = SharpCompress.Archives.SevenZip.SevenZipArchive.Open(new MemoryStream(files.Read(name)
+		using var a = SharpCompress.Archives.SevenZip.SevenZipArchive.Open(new MemoryStream(files.Read(name)
 			?? throw new NotSupportedException($"map {id}: neither its .DMap nor {name} is in the game folder")));
 		using Stream s = a.Entries.FirstOrDefault(e => !e.IsDirectory
 				&& (e.Key?.EndsWith(".DMap", StringComparison.OrdinalIgnoreCase) ?? false))?.OpenEntryStream()

@@ -35,5 +35,5 @@ public sealed class GuiWindow(int dialog, string name, int x, int y, int w, int 
     /// <summary>
     /// Throws when no control has the id.
     /// </summary>
-    public Hud.Control C(int id) => Controls.First(c => c.Id == id);
+    public Hud.Control Control(int id) => Controls.First(c => c.Id == id);
 }

@@ -104,7 +104,7 @@ public sealed class Hud
             string path = Picture(section, frame);
             if (path == null || files.Read(path) == null)
             {
-                Notes.Add($"no picture for [{section}] frame {frame} ({Picture(section, frame) ?? "not in Control.Ani"})");
+                Notes.Add($"no picture for [{section}] frame {frame} ({path ?? "not in Control.Ani"})");
             }
         }
     }
@@ -194,10 +194,10 @@ public sealed class Hud
     /// </summary>
     public static readonly Piece[] Talk =
     {
-        new("Dialog5", 0, 0, 26, 82, 70),
-        new("Dialog5", 1, 0, 26, 338, 70),
-        new("Dialog5", 2, 0, 26, 594, 70),
-        new("Dialog5", 3, 0, 26, 850, 70),
+        new("Dialog5", 0, 0, 26, TalkX, TalkY),
+        new("Dialog5", 1, 0, 26, TalkX + 256, TalkY),
+        new("Dialog5", 2, 0, 26, TalkX + 512, TalkY),
+        new("Dialog5", 3, 0, 26, TalkX + 768, TalkY),
     };
 
     /// <summary>A control on the two strips, with the rectangle the hit tests
@@ -205,7 +205,7 @@ public sealed class Hud
     public readonly record struct Control(int Id, int X, int Y, int W, int H, string Section, string Name, int Frame = 0)
     {
         /// <summary>A control with no picture, known by its name only.</summary>
-        public Control(int id, int x, int y, int w, int h, string legacy) : this(id, x, y, w, h, "", legacy) { }
+        public Control(int id, int x, int y, int w, int h, string name) : this(id, x, y, w, h, "", name) { }
 
         /// <summary>
         /// Half-open: X + W and Y + H fall outside.

@@ -34,12 +34,12 @@ public static class Items
     public static readonly GuiWindow Bag = new(153, "bag", 744, 100, 270, 502, [
         new Hud.Piece("Dialog12", 0, 0, 512),
     ], [
-        new Hud.Control(1126, 26, 28, 215, 344, legacy: "slots"),
+        new Hud.Control(1126, 26, 28, 215, 344, name: "slots"),
         new Hud.Control(1128, 170, 417, 62, 20, "Button121", "Close"),
         new Hud.Control(1667, 45, 417, 62, 20, "Button4", "Help"),
     ]);
 
-    public static readonly Grid BagGrid = new(28, 28, 5, 8);
+    public static readonly Grid BagGrid = new(SlotX, SlotY, Columns, Slots / Columns);
     /// <summary>A warehouse page is four rows of five.</summary>
     public static readonly Grid DepotGrid = new(20, 168, 5, 4);
     public static readonly Grid ShopGrid = new(24, 38, 5, 4);
@@ -48,11 +48,11 @@ public static class Items
     public static readonly GuiWindow Depot = new(161, "warehouse", 0, 65, 266, 386, [
         new Hud.Piece("Dialog18", 0, 0, 512),
     ], [
-        new Hud.Control(1625, 16, 168, 214, 172, legacy: "slots"),
+        new Hud.Control(1625, 16, 168, 214, 172, name: "slots"),
         new Hud.Control(1622, 241, 20, 14, 13, "Button5", "X"),
         new Hud.Control(1387, 85, 350, 18, 18, "Public_LeftBtn", "Page left"),
         new Hud.Control(1388, 160, 350, 18, 18, "Public_RightBtn", "Page right"),
-        new Hud.Control(1626, 123, 352, 34, 17, legacy: "page"),
+        new Hud.Control(1626, 123, 352, 34, 17, name: "page"),
         new Hud.Control(1624, 200, 348, 50, 20, "Button3", "Close"),
         new Hud.Control(1667, 20, 348, 46, 24, "Button4", "Help"),
     ]);
@@ -61,7 +61,7 @@ public static class Items
     public static readonly GuiWindow Shop = new(152, "shop", 0, 65, 272, 250, [
         new Hud.Piece("Dialog11", 0, 0, 512),
     ], [
-        new Hud.Control(1552, 21, 36, 215, 174, legacy: "slots"),
+        new Hud.Control(1552, 21, 36, 215, 174, name: "slots"),
         new Hud.Control(1550, 243, 155, 16, 16, "Button173", "Page up"),
         new Hud.Control(1551, 243, 190, 16, 16, "Button174", "Page down"),
         new Hud.Control(1105, 33, 224, 62, 20, "Button110", "Repair"),

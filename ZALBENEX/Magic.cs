@@ -117,9 +117,9 @@ public static class Magic
     public static (int Slot, int Id, uint Target)? ReadSpell(byte[] d) =>
         d.Length < 12 ? null : (BitConverter.ToUInt16(d, 8), BitConverter.ToUInt16(d, 10), BitConverter.ToUInt32(d, 4));
 
-    /// <summary>A cast result: the caster, four 16-bit sheet and frame fields, and the targets that
-    /// follow the count at offset 16 in 32-byte records.</summary>
-    public static (uint Caster, int SheetX, int SheetY, int FrameX, int FrameY, (uint Target, int Extra)[] Targets)? ReadResult(byte[] d)
+    /// <summary>A cast result: the caster, the spot, the magic id and its level as 16-bit fields,
+    /// and the targets that follow the count at offset 16 in 32-byte records.</summary>
+    public static (uint Caster, int X, int Y, int Id, int Level, (uint Target, int Extra)[] Targets)? ReadResult(byte[] d)
     {
         if (d.Length < 20) return null;
         // A negative count becomes 0, and the count is capped at the whole records present. A

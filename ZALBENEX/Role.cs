@@ -22,8 +22,8 @@ public sealed class Role
     {
         // A monster's armor.ini key is its look times 1,000,000, so look 12 reads [12000000].
         var model = t.TryPart("ini/armor.ini", look * 1_000_000L)
-            ?? throw new InvalidDataException($"monster look {look}: [{look * 100_0000L}] not in ini/armor.ini");
-        var role = new Role(t, look, model.Item1, model.Item2);
+            ?? throw new InvalidDataException($"monster look {look}: [{look * 1_000_000L}] not in ini/armor.ini");
+        var role = new Role(t, look, model.Mesh, model.Texture);
         if (role.Motion(ActionStand) == null)
             throw new InvalidDataException($"monster look {look}: no standing motion in ini/3dmotion.ini");
         return role;
@@ -39,11 +39,11 @@ public sealed class Role
             throw new InvalidDataException($"npc look {look}: no [NpcType{look}] SimpleObjID in ini/npc.ini");
         var m = t.SimpleObject(simpleId)
             ?? throw new InvalidDataException($"npc look {look}: simple object {simpleId} has no model");
-        string? meshPath = t.MeshPath(m.Item1);
+        string? meshPath = t.MeshPath(m.Mesh);
         if (meshPath == null) throw new InvalidDataException($"npc look {look}: simple object {simpleId} has no model");
         var meshBytes = t.Files.Read(meshPath);
         if (meshBytes == null) throw new InvalidDataException($"npc look {look}: {meshPath} missing");
-        string texture = t.TexturePath(m.Item2) ?? "";
+        string texture = t.TexturePath(m.Texture) ?? "";
 
         var mesh = C3File.Parse(meshBytes);
         var role = new Role(t, -1, mesh, texture);
@@ -96,26 +96,26 @@ public sealed class Role
         var plain = t.TryPart("ini/armor.ini", body * 1_000_000L)
             ?? throw new InvalidDataException($"[{body * 1_000_000}] not in ini/armor.ini");
         var notes = new List<string>();
-        (C3File, string)? Gp(uint item, string what)
+        (C3File, string)? GearPart(uint item, string what)
         {
             if (item == 0) return null;
             // Gear keys drop the item's last digit: body 2 with item 130005 reads [2130000].
             var p = t.TryPart("ini/armor.ini", body * 1_000_000L + item / 10 * 10);
             if (p == null) { notes.Add($"{what} {item} has no model"); return null; }
-            return (InPlainOrder(p.Value.Item1, plain.Item1), p.Value.Item2);
+            return (InPlainOrder(p.Value.Mesh, plain.Mesh), p.Value.Texture);
         }
         // The garment wins over the armour, and the armour over the bare body.
-        var (top, path) = Gp(gear.Garment, "garment") ?? Gp(gear.Armor, "armour") ?? plain;
+        var (top, path) = GearPart(gear.Garment, "garment") ?? GearPart(gear.Armor, "armour") ?? plain;
         var role = new Role(t, body, top, path);
         foreach (var n in notes)
-            role.Notes.Add(n + "; " + (top == plain.Item1 ? "the bare body" : "his armour") + " drawn");
+            role.Notes.Add(n + "; " + (top == plain.Mesh ? "the bare body" : "his armour") + " drawn");
 
         // The head item replaces the hair.
         var head = gear.Helmet != 0 ? t.TryPart("ini/armet.ini", body * 1_000_000L + gear.Helmet / 10 * 10) : null;
         if (gear.Helmet != 0 && head == null) role.Notes.Add($"head item {gear.Helmet} has no model, hair drawn");
         // Hair keys sit 119000 past the body's block: body 1 with hair 310 reads [1119310].
         head ??= hair != 0 ? t.TryPart("ini/armet.ini", body * 1_000_000L + 119_000 + hair) : null;
-        if (head is { } h) role._hung.Add((h.Item1, h.Item2, "v_armet"));
+        if (head is { } h) role._hung.Add((h.Mesh, h.Texture, "v_armet"));
 
         // Weapons bolt onto the hand points; the hand codes below decide the motion.
         bool left = gear.WeaponR % 1_000_000 / 1000 is 370 or 500;
@@ -125,7 +125,7 @@ public sealed class Role
             if (item != 0)
             {
                 // Weapon keys keep only the item's last six digits.
-                if (t.TryPart("ini/weapon.ini", item % 1_000_000) is { } w) role._hung.Add((w.Item1, w.Item2, point));
+                if (t.TryPart("ini/weapon.ini", item % 1_000_000) is { } w) role._hung.Add((w.Mesh, w.Texture, point));
                 // A missing model on a 105xxxx item is not noted.
                 else if (item / 10_000 != 105) role.Notes.Add($"item {item} has no model in weapon.ini");
             }

@@ -68,7 +68,7 @@ public sealed class RoleTables {
     public (uint Mesh, uint Texture)? SimpleObject(uint id)
     {
         if (Index is not null)
-            return Index.SimpleObjects.TryGetValue(id, out var p) && p.Length > 0 ? p[0] : (((uint, uint)?)null);
+            return Index.SimpleObjects.TryGetValue(id, out var p) && p.Length > 0 ? p[0] : null;
         if (!Part("ini/3DSimpleObj.ini").TryGetValue("ObjIDType" + id, out var s)) return null;
         // A missing or unparsable Part0 means no object; a missing or unparsable Texture0 gives
         // texture 0.

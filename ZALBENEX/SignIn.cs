@@ -126,7 +126,7 @@ public static class SignIn
 
             var fp = Encoding.ASCII.GetBytes(fingerprint);
             // Each fingerprint byte is XORed with 0xAB before it is sent.
-            for (int i = 0; i < fp.Length; i++) fp[i] ^= 0xAb;
+            for (int i = 0; i < fp.Length; i++) fp[i] ^= 0xAB;
             game.Send(Packet(8060, fp));
 
             var hero = new byte[13];

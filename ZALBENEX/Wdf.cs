@@ -25,7 +25,7 @@ public sealed class Wdf : IDisposable
             var entries = new byte[(int)count * 16];
             _file.Position = indexStart; _file.ReadExactly(entries);
             // On a duplicate id the later entry wins.
-            for (int e = 0; e < (long)count; e++) _index[BitConverter.ToUInt32(entries, e * 16)] =
+            for (int e = 0; e < count; e++) _index[BitConverter.ToUInt32(entries, e * 16)] =
                 (BitConverter.ToUInt32(entries, e * 16 + 4), BitConverter.ToUInt32(entries, e * 16 + 8));
         }
         catch { _file.Dispose(); throw; }

@@ -96,7 +96,7 @@ public class LibraryMagicTests
         BitConverter.GetBytes(-3).CopyTo(d, 24);
         BitConverter.GetBytes(71u).CopyTo(d, 52);
         var r = Magic.ReadResult(d)!.Value;
-        Assert.Equal((6u, 1, 2, 3, 4), (r.Caster, r.SheetX, r.SheetY, r.FrameX, r.FrameY));
+        Assert.Equal((6u, 1, 2, 3, 4), (r.Caster, r.X, r.Y, r.Id, r.Level));
         Assert.Equal([(70u, -3), (71u, 0)], r.Targets);
         BitConverter.GetBytes(-1).CopyTo(d, 16);
         Assert.Empty(Magic.ReadResult(d)!.Value.Targets);
