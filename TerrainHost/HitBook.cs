@@ -24,14 +24,14 @@ internal sealed class HitBook
         {
             string? kind = Section(lines[i]);
             if (kind is null) continue;
-            string? hit = Row(1, "HitEffect"), hitm = Row(2, "HitSound");
-            string? blk = Row(3, "BlkEffect"), blkm = Row(4, "BlkSound");
+            string? hit = Row(1, "HitEffect"), hitSound = Row(2, "HitSound");
+            string? block = Row(3, "BlkEffect"), blockSound = Row(4, "BlkSound");
             // The first section missing any of its four rows stops reading, so every later section
             // is ignored.
-            if (hit is null || hitm is null || blk is null || blkm is null) break;
+            if (hit is null || hitSound is null || block is null || blockSound is null) break;
             // Atoi reads only the leading digits, so a non-numeric name keys 0. A repeated kind
             // keeps its last section.
-            _fx[(uint)Atoi(kind)] = new Fx(hit, blk);
+            _fx[(uint)Atoi(kind)] = new Fx(hit, block);
             i += 4;
 
             // Rows must follow the header directly, in this order, with nothing before "=".
