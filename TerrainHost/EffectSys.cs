@@ -14,9 +14,9 @@ sealed class EffectRun
     public int Status = -1;
     public string Name = "";
     /// <summary>
-    /// Each key holds pairs of previous and current positions.
+    /// Each key holds the pairs of a shape's two ends, one pair a step, in map pixels.
     /// </summary>
-    public readonly Dictionary<(int, int), List<(Vector2 Prev, Vector2 P)>> Trails = [];
+    public readonly Dictionary<(int, int), List<(Vector2 Near, Vector2 Far)>> Trails = [];
 }
 
 /// <summary>One shot in the air, from caster to target.</summary>

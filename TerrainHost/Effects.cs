@@ -63,8 +63,8 @@ internal sealed class EffectBook
         var fly = files.Read("ini/3DFlyingObj.ini");
         if (fly != null)
             foreach (var (name, keys) in Ini.Parse(fly))
-                if (keys.TryGetValue("SimpleObjID", out var s) && uint.TryParse(s, out var ch))
-                    Flying[name] = (ch, keys.GetValueOrDefault("EffectIndex", "NULL"), keys.GetValueOrDefault("TargetEffect", "NULL"));
+                if (keys.TryGetValue("SimpleObjID", out var s) && uint.TryParse(s, out var obj))
+                    Flying[name] = (obj, keys.GetValueOrDefault("EffectIndex", "NULL"), keys.GetValueOrDefault("TargetEffect", "NULL"));
         var ttl = files.Read("ini/Title.ini");
         if (ttl != null)
             foreach (var (id, keys) in Ini.Parse(ttl))

@@ -49,7 +49,7 @@ internal sealed class Link : IDisposable
         {
             NetworkStream n = new(s);
             byte[] hello = RelayFeed.ReadFrame(n);
-            if (hello.Length < 16 || Encoding.ASCII.GetString(hello, 0, 4) != "CTR1")
+            if (hello.Length < 16 || Encoding.ASCII.GetString(hello, 0, 4) != RelayFeed.Magic)
                 throw new InvalidDataException("the relay did not say hello");
             Link link = new()
             {
@@ -152,7 +152,7 @@ internal sealed class Link : IDisposable
                 }
                 link.Early.Add(pkt);
             }
-            conn.Send(SignIn.Action(link.HeroId, 114));
+            conn.Send(SignIn.Action(link.HeroId, SignIn.GetSurroundings));
             Log.Line($"watching map {link.MapId} from {link.X},{link.Y} (watcher id {link.HeroId:X8})");
             return link;
         }
@@ -194,12 +194,12 @@ internal sealed class Link : IDisposable
         at += 4 + BitConverter.ToInt32(all, at);
         at += 4 + BitConverter.ToInt32(all, at);
         BigInteger prime = Text();
-        BigInteger b = Text();
-        BigInteger gp = Text();
+        BigInteger g = Text();
+        BigInteger gPublic = Text();
         // at now sits just past the third number, where the 8-byte seal must follow.
         if (Encoding.ASCII.GetString(all, at, 8) != "TQServer")
             throw new InvalidDataException("key exchange packet has no TQServer seal");
-        return (prime, b, gp);
+        return (prime, g, gPublic);
     }
 
     /// <summary>Our side of the key exchange: random letters as padding, the key as

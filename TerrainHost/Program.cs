@@ -374,13 +374,13 @@ internal sealed class Other
     public int Facing = 7;
     public int LastMove = -1;
     public readonly Queue<Action> Pending = new();
-    public int MoveAction = 120;
+    public int MoveAction = Role.ActionRunL;
     public readonly uint[] Status = new uint[4];
     public readonly List<EffectRun> Fx = new();
     public readonly uint[] TestStatus = new uint[4];
     public int LastSwing = -1;
     public readonly List<Ghost> Ghosts = new();
     public int FlyGoal = -1;
-    public readonly List<(int, string, double)> Flats = new();
+    public readonly List<(int Bit, string Name, double Start)> Flats = new();
     public string ClanName = "";
 }

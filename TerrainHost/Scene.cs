@@ -193,7 +193,7 @@ internal sealed class Scene : IDisposable {
       if (clock.Elapsed.TotalSeconds - poked >= PokeSeconds)
       {
         poked = clock.Elapsed.TotalSeconds;
-        link.Send(SignIn.Action(link.HeroId, 114));
+        link.Send(SignIn.Action(link.HeroId, SignIn.GetSurroundings));
       }
       // Packets are still handled while paused. last, due and _lastDone are reset so the first
       // frame after the pause sees no huge dt, no catch-up frames and no long gap.
@@ -284,13 +284,13 @@ internal sealed class Scene : IDisposable {
   /// This must agree with the teleport branch in Handle: sub-message 86 from the watched character,
   /// at least 28 bytes, so the new cell at 24 and 26 can be read.
   /// </summary>
-  bool IsMyTeleport(Packet p, uint me) => p.Id == 10010 && p.Data.Length >= 28 && U32(p.Data, 4) == me && U16(p.Data, 20) == 86;
+  bool IsMyTeleport(Packet p, uint me) => p.Id == 10010 && p.Data.Length >= 28 && U32(p.Data, 4) == me && U16(p.Data, 20) == SignIn.Teleport;
 
   /// <summary>
   /// The 24-byte minimum matches what Handle requires of every 10010 packet.
   /// </summary>
   bool IsRemoval(Packet p) => p.Id == 10010 && p.Data.Length >= 24
-    && U16(p.Data, 20) == 135;
+    && U16(p.Data, 20) == SignIn.RemoveEntity;
 
   void DrawFade()
   {
@@ -378,7 +378,7 @@ internal sealed class Scene : IDisposable {
         uint who = U32(b, 4);
         if (who == me)
         {
-          if (kind == 137)
+          if (kind == SignIn.Jump)
           {
             // The walked segment starts from where the camera target is now, not from the old
             // cell, so a new jump mid-segment does not make the view snap.
@@ -387,7 +387,7 @@ internal sealed class Scene : IDisposable {
             _segTo = Spot(_hx, _hy);
             _segStart = _time;
           }
-          else if (kind == 86 && b.Length >= 28)
+          else if (kind == SignIn.Teleport && b.Length >= 28)
           {
             // A teleport loads the new map, clears everything shown, and lets the camera snap to
             // the new cell.
@@ -400,9 +400,9 @@ internal sealed class Scene : IDisposable {
           return;
         }
         // A removal also drops the id's scenery and its ground item.
-        if (kind == 135) { _others.Remove(who); Unfix(who); _ground.Remove(who); return; }
+        if (kind == SignIn.RemoveEntity) { _others.Remove(who); Unfix(who); _ground.Remove(who); return; }
         if (kind == 92 && _others.TryGetValue(who, out var leveled)) { Play(leveled, "LevelUp"); return; }
-        if (kind == 137)
+        if (kind == SignIn.Jump)
         {
           // The jump's start cell comes only with 28 bytes. Otherwise 0 is passed, and StartJump
           // ignores it.
@@ -413,7 +413,7 @@ internal sealed class Scene : IDisposable {
         if (kind == ActionQueryShift) { if (b.Length >= 28) Dash(who, U16(b, 24), U16(b, 26)); return; }
         // Only the low three bits hold the facing.
         if (kind == 79 && _others.TryGetValue(who, out var turned)) { turned.Facing = U16(b, 22) & 7; return; }
-        if (kind == 81 && _others.TryGetValue(who, out var posing))
+        if (kind == SignIn.ChangeAction && _others.TryGetValue(who, out var posing))
         {
           int face = U16(b, 22) & 7;
           ushort pose = U16(b, 8);
@@ -540,10 +540,10 @@ internal sealed class Scene : IDisposable {
     for (int i = 0; i < 4; i++) o.Status[i] |= o.TestStatus[i];
     // Status bit b lives in word b / 32 at bit b % 32. For example, bit 45 is word 1, bit 13.
     o.Fx.RemoveAll(r => r.Status >= 0 && (o.Status[r.Status / 32] >> r.Status % 32 & 1) == 0);
-    o.Flats.RemoveAll(f => (o.Status[f.Item1 / 32] >> f.Item1 % 32 & 1) == 0);
+    o.Flats.RemoveAll(f => (o.Status[f.Bit / 32] >> f.Bit % 32 & 1) == 0);
     // Flat status pictures cover bits 0..127 only, one per bit.
     foreach (var (bit, flat) in _book.Status2D)
-      if (bit < 128 && (o.Status[bit / 32] >> bit % 32 & 1) != 0 && !o.Flats.Any(f => f.Item1 == bit))
+      if (bit < 128 && (o.Status[bit / 32] >> bit % 32 & 1) != 0 && !o.Flats.Any(f => f.Bit == bit))
       {
         o.Flats.Add((bit, flat, _time));
         if (_fxLogged++ < 20) Log.Line($"effect: '{o.Name}' status {bit} -> flat '{flat}'");
@@ -603,7 +603,7 @@ internal sealed class Scene : IDisposable {
 
   internal static int FrameMs(int action) => action switch {
     >= 100 and <= 103 => 66,                                              // STAND
-    ActionWalk or 111 or 120 or 121 => 25,                                 // walk and run
+    ActionWalk or 111 or Role.ActionRunL or Role.ActionRunR => 25,        // walk and run
     >= 451 and <= 453 or 460 or 465 or 470 or 482 => 10,                  // the quick skills
     _ => 33
   };
@@ -730,12 +730,12 @@ internal sealed class Scene : IDisposable {
     if (_hits.Of(wpn) is not { } fx) return;
     string name = arrow || damage == 0 ? fx.Block : fx.Hit;
     if (name.Length == 0) return;
-    int sign = Dir.Toward(tg.X - ga.X, tg.Y - ga.Y);    // attacker_to_victim
-    // On the same cell there is no direction (sign below 0), and all three delays are 200 ms.
-    int d = sign < 0 ? -1 : (sign - ga.Facing + 8) % 8;
+    int toward = Dir.Toward(tg.X - ga.X, tg.Y - ga.Y);    // attacker_to_victim
+    // On the same cell there is no direction (toward below 0), and all three delays are 200 ms.
+    int d = toward < 0 ? -1 : (toward - ga.Facing + 8) % 8;
     // The distance in cells is the larger of the two axis gaps.
-    int chg = Math.Max(Math.Abs(tg.X - ga.X), Math.Abs(tg.Y - ga.Y));
-    var (hit, blk, arr) = d >= 0 ? _hits.Delay(d, chg, ga.Look, wpn, ActionOf(ga)) : (200, 200, 200);
+    int cells = Math.Max(Math.Abs(tg.X - ga.X), Math.Abs(tg.Y - ga.Y));
+    var (hit, blk, arr) = d >= 0 ? _hits.Delay(d, cells, ga.Look, wpn, ActionOf(ga)) : (HitBook.DefaultDelay, HitBook.DefaultDelay, HitBook.DefaultDelay);
     int ms = arrow ? arr : damage == 0 ? blk : hit;
     Play(tg, name, ms);
     if (_sparksLogged++ < 20) Log.Line($"spark: '{name}' on '{tg.Name}' in {ms} ms ({ga.Name}, weapon kind {wpn:000}, type {type}, damage {damage})");
@@ -748,7 +748,7 @@ internal sealed class Scene : IDisposable {
     if (o.Moving) return o.MoveAction;
     if (o.Act != 0 && o.Role != null && ActNow(o) is var a && a.Frame >= 0) return a.Action;
     if (o.Pose != 0 && o.Role != null && PoseNow(o) is var p && p.Frame >= 0) return p.Action;
-    return 100;
+    return Role.ActionStand;
   }
 
   void Cast(byte[] d)
@@ -756,7 +756,7 @@ internal sealed class Scene : IDisposable {
     if (Magic.ReadResult(d) is not { } r) return;
     var (casterId, roomX, roomY, action, level, targets) = r;
     string? Key(string key) => _book.MagicKey(action, level, key);
-    int Ht(string key) => int.TryParse(Key(key), out var h) ? h : 0;  // an unset value is 0
+    int Number(string key) => int.TryParse(Key(key), out var h) ? h : 0;  // an unset value is 0
     // The caster only moves when the skill has a positive ActOfAttacker, he has a model, and he is
     // not lying in a held fall.
     if (int.TryParse(Key("ActOfAttacker"), out int a) && a > 0
@@ -779,9 +779,9 @@ internal sealed class Scene : IDisposable {
       }
       // Attack motions go through the 401..404 swing cycle. Other motions are used as the skill's
       // table gives them.
-      int say = IsAttack(a) ? NextSwing(caster) : a;
-      Act(casterId, say);
-      if (_fxLogged++ < 20) Log.Line($"cast motion: '{caster.Name}' skill {action} kind {rep}, motion {say} (ini {a}), facing {caster.Facing}, {targets.Length} targets");
+      int motion = IsAttack(a) ? NextSwing(caster) : a;
+      Act(casterId, motion);
+      if (_fxLogged++ < 20) Log.Line($"cast motion: '{caster.Name}' skill {action} kind {rep}, motion {motion} (ini {a}), facing {caster.Facing}, {targets.Length} targets");
     }
     if (Key("Role3DEffectOfAttaker") is { } cast && _others.TryGetValue(casterId, out var att))
       Play(att, cast);
@@ -795,7 +795,7 @@ internal sealed class Scene : IDisposable {
         : Key("Role3DEffectOfTarget");
       if (name != null) hits.Add((id, name));
     }
-    int kind = Ht("ClientRepresent");
+    int kind = Number("ClientRepresent");
     bool flew = false;
     // Kind 97 shoots one arrow per target and then stops. No target effect and no terrain effect
     // play.
@@ -825,11 +825,11 @@ internal sealed class Scene : IDisposable {
           // Otherwise the flight keeps its own defaults.
           if (kind == 105)
           {
-            int speed = Ht("TraceEffectSpeed"), accel = Ht("TraceEffectAcceleration");
+            int speed = Number("TraceEffectSpeed"), accel = Number("TraceEffectAcceleration");
             flight.Speed = speed > 0 ? speed : flight.Speed;
             flight.Accel = accel > 0 ? accel : flight.Accel;
           }
-          if (action == 6004) flight.DropY = Ht("TraceEffectTargetYOffset");
+          if (action == 6004) flight.DropY = Number("TraceEffectTargetYOffset");
           // Kind 102 gives each flight only its own target's hits, while kinds 2 and 105 give
           // their one flight all of them.
           flight.Hits = kind == 102 ? hits.Where(h => h.Id == id).ToList() : hits;
@@ -838,18 +838,18 @@ internal sealed class Scene : IDisposable {
         }
       }
       // straight from the caster to the room spot
-      else if (kind == 3 && (action == 6001 || Ht("TraceEffectSpeed") > 0) && (roomX != 0 || roomY != 0))
+      else if (kind == 3 && (action == 6001 || Number("TraceEffectSpeed") > 0) && (roomX != 0 || roomY != 0))
       {
         // Without TraceEffectDelay, skill 6001 waits 800 ms and the rest wait none.
-        int arrow = Ht("TraceEffectDelay");
-        int wait = arrow > 0 ? arrow : action == 6001 ? 800 : 0;
-        var speedv = Ht("TraceEffectSpeed");
+        int traceDelay = Number("TraceEffectDelay");
+        int wait = traceDelay > 0 ? traceDelay : action == 6001 ? 800 : 0;
+        var speedv = Number("TraceEffectSpeed");
         // TraceEffectSpeed is milliseconds per pixel. For example, 2 ms over 300 px makes a 600 ms
         // flight, which starts after the wait.
         int px = speedv > 0 ? speedv : 1;   // ms per pixel
         // Only skill 6001 rises from above the feet, by 90 px unless the skill sets another
         // offset.
-        int rise = action != 6001 ? 0 : Ht("TraceEffectOriginYOffset") is var oy && oy != 0 ? oy : 90;
+        int rise = action != 6001 ? 0 : Number("TraceEffectOriginYOffset") is var oy && oy != 0 ? oy : 90;
         Vector2 origin = FeetAt(caster2) - new Vector2(0, rise);
         Vector2 goal = Spot(roomX, roomY);
         int length = (int)Vector2.Distance(origin, goal);
@@ -908,9 +908,9 @@ internal sealed class Scene : IDisposable {
     else if (dx == 0) { oy = (int)(Math.Sign(dy) * pace); ox = 0; }
     else if (dy == 0) { ox = (int)(Math.Sign(dx) * pace); oy = 0; }
     else { float len = MathF.Sqrt(dx * dx + dy * dy); ox = (int)(pace * dx / len); oy = (int)(pace * dy / len); }
-    foreach (var (iden, start, arrange, ms) in rows)
+    foreach (var (name, start, spread, ms) in rows)
     {
-      var def = _book.Def(iden);
+      var def = _book.Def(name);
       if (def == null) continue;
       // Distance is given in ms, and 32 ms count as one step. 320 ms with a step of (28, 14) puts
       // the effect 280, 140 px from the feet.
@@ -918,7 +918,7 @@ internal sealed class Scene : IDisposable {
       var at = feet + new Vector2((int)(ox * move), (int)(oy * move));
       // Each effect starts at its own start time plus a random 0 to spread−1 ms.
       _groundFx.Add(new EffectRun { Def = def,
-        Start = _time + (start + (arrange > 0 ? Random.Shared.Next(arrange) : 0)) / 1000.0, At = at });
+        Start = _time + (start + (spread > 0 ? Random.Shared.Next(spread) : 0)) / 1000.0, At = at });
     }
     if (_fxLogged++ < 20) Log.Line($"ground wave: '{file}' by '{caster.Name}' toward {tx},{ty}, {rows.Count} effects");
   }
@@ -942,12 +942,12 @@ internal sealed class Scene : IDisposable {
     double start = _time, end = start + ArrowSeconds;
     var hits = new List<(uint, string)>();
     // "NULL" in the row means no hit effect.
-    if (!fly.Item3.Equals("NULL", StringComparison.OrdinalIgnoreCase)) hits.Add((t.Id, fly.Item3));
-    if (_book.Simple(fly.Item1) is { } arrow)
+    if (!fly.Target.Equals("NULL", StringComparison.OrdinalIgnoreCase)) hits.Add((t.Id, fly.Target));
+    if (_book.Simple(fly.Obj) is { } arrow)
       _flights.Add(new Flight { Run = new EffectRun { Def = arrow, Start = start }, Turn = ArrowTurn, Caster = a.Id, Target = t.Id,
         Straight = true, From = from, To = to, Start = start, End = end, HitAt = end, Hits = hits });
     // The trail flight carries no hits, so the hit plays once, from the arrow.
-    if (_book.Def(fly.Item2) is { } trail)
+    if (_book.Def(fly.Effect) is { } trail)
       _flights.Add(new Flight { Run = new EffectRun { Def = trail, Start = start }, Caster = a.Id, Target = t.Id,
         Straight = true, From = from, To = to, Start = start, End = end, HitAt = end });
   }
@@ -1132,7 +1132,7 @@ internal sealed class Scene : IDisposable {
       default:
         if (frame < frames) return (o.Pose, frame);
         o.Pose = 0;
-        return (100, -1);
+        return (Role.ActionStand, -1);
     }
   }
 
@@ -1352,8 +1352,8 @@ internal sealed class Scene : IDisposable {
   {
     // Walk and run alternate between two actions (110/111 and 120/121), so consecutive steps
     // change stride.
-    int action = run ? (o.LastMove == 121 ? 120 : o.LastMove == 120 ? 121 : 120)
-      : (o.LastMove is ActionWalk or 120 ? 111 : ActionWalk);
+    int action = run ? (o.LastMove == Role.ActionRunR ? Role.ActionRunL : o.LastMove == Role.ActionRunL ? Role.ActionRunR : Role.ActionRunL)
+      : (o.LastMove is ActionWalk or Role.ActionRunL ? 111 : ActionWalk);
     // Without a model, a step assumes 8 frames.
     int frames = o.Role?.Frames(action) ?? 8;
     int ms = FrameMs(action);
@@ -1365,7 +1365,7 @@ internal sealed class Scene : IDisposable {
     if (_stepsLogged++ < 40) Log.Line($"step: '{o.Name}' {(run ? "run" : "walk")} {action}, {frames} frames x {ms} ms, {o.Pending.Count} waiting");
   }
 
-  static bool IsStep(int action) => action is ActionWalk or 111 or 120 or 121;
+  static bool IsStep(int action) => action is ActionWalk or 111 or Role.ActionRunL or Role.ActionRunR;
 
   void Jump(uint id, int x, int y, int fromX, int fromY)
   {
@@ -1780,7 +1780,7 @@ internal sealed class Scene : IDisposable {
       var pos = o.Moving ? Vector2.Lerp(_map.CellToPixel(o.FromX, o.FromY) + new Vector2(0, 16), feet, t) : feet;
       float sx = pos.X - camX, sy = pos.Y - camY;
       if (sx < -150 || sx > vp.Width + 150 || sy < -50 || sy > vp.Height + 300) continue;
-      int action = o.Moving ? o.MoveAction : 100;
+      int action = o.Moving ? o.MoveAction : Role.ActionStand;
       (int Action, int Frame) now = !o.Moving && o.Act != 0 ? ActNow(o) : (0, -1);
       if (now.Frame < 0) now = !o.Moving && o.Pose != 0 ? PoseNow(o) : (0, -1);
       if (now.Frame >= 0) action = now.Action;
@@ -1822,7 +1822,7 @@ internal sealed class Scene : IDisposable {
     // Ground effects are dropped once they report an end.
     _groundFx.RemoveAll(r =>
     {
-      var at = r.At ?? Spot(r.Ground!.Value.Item1, r.Ground.Value.Item2);
+      var at = r.At ?? Spot(r.Ground!.Value.X, r.Ground.Value.Y);
       return !DrawEffects(r, (int)(at.X - camX), (int)(at.Y - camY), 0, camX, camY, true);
     });
 
@@ -1856,7 +1856,7 @@ internal sealed class Scene : IDisposable {
             if (!gearRun.Over && !DrawEffects(gearRun, p.X, p.Y, p.Facing, camX, camY, false, null, onPart)) gearRun.Over = true;
         }
       if (!box.IsEmpty) DrawPictures(shown, s => s.Box.Intersects(box) && s.Pic.Covers(p.CellX, p.CellY));
-      foreach (var flat in p.Who.Flats) DrawFlat(flat.Item2, flat.Item3, p.X, p.Y);
+      foreach (var flat in p.Who.Flats) DrawFlat(flat.Name, flat.Start, p.X, p.Y);
       _drawn.Add((p.Who.Name, p.X, p.Y, box));
     }
     // Arrows due this frame are launched, and flights draw over the characters.
@@ -1968,7 +1968,7 @@ internal sealed class Scene : IDisposable {
         }
         int nameW = _text.Width(name), w = nameW + _text.Width(title) + 3, h = _text.Height + 2;
         // Lines wider than 2047 px are cached as null and never drawn.
-        if (w <= 2047)
+        if (w <= GdiText.MaxWidth)
         {
           byte[] text = _text.Render([(1, name, 0xFFFFFFu), (1 + nameW, title, 0x6699FFu)], w, true);
           var rgba = new byte[w * h * 4];
@@ -2023,7 +2023,7 @@ internal sealed class Scene : IDisposable {
     int w = _text!.Width(name) + 3;
     // 3 px are added for the outline and shade. Only a measured name gets a texture, up to 2047
     // px.
-    if (w > 3 && w <= 2047)
+    if (w > 3 && w <= GdiText.MaxWidth)
     {
       int h = _text.Height + 2;
       uint colour = style switch {
@@ -2115,25 +2115,25 @@ internal sealed class Scene : IDisposable {
     _fx.World = RoleWorld(facing);
     _fx.Alpha = alpha;
     _fx.DiffuseColor = tint ?? Vector3.One;
-    var vp_ = _fx.World * _fx.View * _fx.Projection;
+    var wvp = _fx.World * _fx.View * _fx.Projection;
     float minx = float.MaxValue, miny = float.MaxValue, maxx = float.MinValue, maxy = float.MinValue;
     // Depth is cleared per model, so each model sorts only against itself. Effects drawn with
     // DepthRead right after it hide behind it.
     _dev.Clear(ClearOptions.DepthBuffer, XColor.Black, 1, 0);
-    _dev.DepthStencilState = Microsoft.Xna.Framework.Graphics.DepthStencilState.Default;
-    _dev.BlendState = Microsoft.Xna.Framework.Graphics.BlendState.AlphaBlend;
-    _dev.SamplerStates[0] = Microsoft.Xna.Framework.Graphics.SamplerState.LinearWrap;
+    _dev.DepthStencilState = DepthStencilState.Default;
+    _dev.BlendState = BlendState.AlphaBlend;
+    _dev.SamplerStates[0] = SamplerState.LinearWrap;
     foreach (var pm in role.Pose(action, frame))
     {
       var tex = Texture(pm.Texture);
       if (tex == null) continue;
-      _dev.RasterizerState = pm.Phy.TwoSided ? Microsoft.Xna.Framework.Graphics.RasterizerState.CullNone : Microsoft.Xna.Framework.Graphics.RasterizerState.CullClockwise;
+      _dev.RasterizerState = pm.Phy.TwoSided ? RasterizerState.CullNone : RasterizerState.CullClockwise;
       var verts = new XVert[pm.Positions.Length];
       for (int i = 0; i < verts.Length; i++)
       {
         var q = new Vector3(pm.Positions[i].X, pm.Positions[i].Y, pm.Positions[i].Z);
         verts[i] = new XVert(q, new XVector2(pm.Phy.Uv[i].X, pm.Phy.Uv[i].Y));
-        var p = Vector3.Transform(q, vp_);
+        var p = Vector3.Transform(q, wvp);
         minx = MathF.Min(minx, p.X); maxx = MathF.Max(maxx, p.X);
         miny = MathF.Min(miny, p.Y); maxy = MathF.Max(maxy, p.Y);
       }
@@ -2142,7 +2142,7 @@ internal sealed class Scene : IDisposable {
       foreach (var pass in _fx.CurrentTechnique.Passes)
       {
         pass.Apply();
-        _dev.DrawUserIndexedPrimitives(Microsoft.Xna.Framework.Graphics.PrimitiveType.TriangleList, verts, 0, verts.Length, idx, 0, idx.Length / 3);
+        _dev.DrawUserIndexedPrimitives(PrimitiveType.TriangleList, verts, 0, verts.Length, idx, 0, idx.Length / 3);
       }
     }
     if (minx > maxx) return Rectangle.Empty;
@@ -2190,8 +2190,8 @@ internal sealed class Scene : IDisposable {
       _dev.BlendState = blend;
       // Effects on the ground ignore depth. Those on a character read the depth his model just
       // wrote.
-      _dev.DepthStencilState = ground ? Microsoft.Xna.Framework.Graphics.DepthStencilState.None : Microsoft.Xna.Framework.Graphics.DepthStencilState.DepthRead;
-      _dev.SamplerStates[0] = Microsoft.Xna.Framework.Graphics.SamplerState.LinearWrap;
+      _dev.DepthStencilState = ground ? DepthStencilState.None : DepthStencilState.DepthRead;
+      _dev.SamplerStates[0] = SamplerState.LinearWrap;
       foreach (var (phy, mot) in model.Meshes)
       {
         int fr = mot is { Frames: > 0 } ? f % mot.Frames : 0;
@@ -2213,7 +2213,7 @@ internal sealed class Scene : IDisposable {
             new XVector2(phy.Uv[j].X + offset.X, phy.Uv[j].Y + offset.Y));
         }
         if (phy.Index.Length < 3 || verts.Length == 0) continue;
-        _dev.RasterizerState = phy.TwoSided ? Microsoft.Xna.Framework.Graphics.RasterizerState.CullNone : Microsoft.Xna.Framework.Graphics.RasterizerState.CullClockwise;
+        _dev.RasterizerState = phy.TwoSided ? RasterizerState.CullNone : RasterizerState.CullClockwise;
         _fx.World = world;
         _fx.Texture = texture;
         _fx.Alpha = alpha;
@@ -2228,7 +2228,7 @@ internal sealed class Scene : IDisposable {
         foreach (var pass in _fx.CurrentTechnique.Passes)
         {
           pass.Apply();
-          _dev.DrawUserIndexedPrimitives(Microsoft.Xna.Framework.Graphics.PrimitiveType.TriangleList, verts, 0, verts.Length, idx, 0, idx.Length / 3);
+          _dev.DrawUserIndexedPrimitives(PrimitiveType.TriangleList, verts, 0, verts.Length, idx, 0, idx.Length / 3);
         }
       }
       _fx.Alpha = 1;
@@ -2243,8 +2243,8 @@ internal sealed class Scene : IDisposable {
         // scale.
         float unit = Vector3.TransformNormal(Vector3.One, full).Length() / MathF.Sqrt(3);
         int n = ep.Grid, cw = texture.Width / n, ch = texture.Height / n;
-        _batch.Begin(SpriteSortMode.Deferred, blend, Microsoft.Xna.Framework.Graphics.SamplerState.LinearClamp,
-          Microsoft.Xna.Framework.Graphics.DepthStencilState.None, null);
+        _batch.Begin(SpriteSortMode.Deferred, blend, SamplerState.LinearClamp,
+          DepthStencilState.None, null);
         for (int p = 0; p < cen.Length; p++)
         {
           var q = Vector3.Transform(new Vector3(cen[p].X, cen[p].Y, cen[p].Z), all);
@@ -2274,7 +2274,7 @@ internal sealed class Scene : IDisposable {
         var far = ToNum(Screen(sh.B));
         if (!run.Trails.TryGetValue((i, z), out var trail)) run.Trails[(i, z)] = trail = [];
         // A jump of more than 150 px starts the trail again rather than streaking across.
-        if (trail.Count > 0 && Vector2.Distance(trail[^1].Item1, near) > TrailBreak) trail.Clear();
+        if (trail.Count > 0 && Vector2.Distance(trail[^1].Near, near) > TrailBreak) trail.Clear();
         if (trail.Count == 0) trail.Add((near, far));
         else
         {
@@ -2288,8 +2288,8 @@ internal sealed class Scene : IDisposable {
         for (int k = 0; k < trail.Count; k++)
         {
           float u = 0.95f * k / (trail.Count - 1);
-          strip[k * 2] = new XVert(new Vector3(trail[k].Item1.X - camX, trail[k].Item1.Y - camY, 0), new XVector2(u, 0));
-          strip[k * 2 + 1] = new XVert(new Vector3(trail[k].Item2.X - camX, trail[k].Item2.Y - camY, 0), new XVector2(u, 1));
+          strip[k * 2] = new XVert(new Vector3(trail[k].Near.X - camX, trail[k].Near.Y - camY, 0), new XVector2(u, 0));
+          strip[k * 2 + 1] = new XVert(new Vector3(trail[k].Far.X - camX, trail[k].Far.Y - camY, 0), new XVector2(u, 1));
         }
         // The shared effect's matrices are saved and restored, because the trail draws in plain
         // screen space.
@@ -2297,20 +2297,20 @@ internal sealed class Scene : IDisposable {
         _fx.World = Matrix.Identity; _fx.View = Matrix.Identity;
         _fx.Projection = Matrix.CreateOrthographicOffCenter(0, vp.Width, vp.Height, 0, -1, 1);
         _fx.Texture = texture;
-        _dev.RasterizerState = Microsoft.Xna.Framework.Graphics.RasterizerState.CullNone;
-        _dev.DepthStencilState = Microsoft.Xna.Framework.Graphics.DepthStencilState.None;
+        _dev.RasterizerState = RasterizerState.CullNone;
+        _dev.DepthStencilState = DepthStencilState.None;
         _dev.BlendState = blend;
         foreach (var pass in _fx.CurrentTechnique.Passes)
         {
           pass.Apply();
-          _dev.DrawUserPrimitives(Microsoft.Xna.Framework.Graphics.PrimitiveType.TriangleStrip, strip, 0, strip.Length - 2);
+          _dev.DrawUserPrimitives(PrimitiveType.TriangleStrip, strip, 0, strip.Length - 2);
         }
         _fx.World = pm; _fx.View = pv; _fx.Projection = pp;
       }
     }
     // The device is left in the state DrawModel and later effects expect.
-    _dev.DepthStencilState = Microsoft.Xna.Framework.Graphics.DepthStencilState.Default;
-    _dev.BlendState = Microsoft.Xna.Framework.Graphics.BlendState.AlphaBlend;
+    _dev.DepthStencilState = DepthStencilState.Default;
+    _dev.BlendState = BlendState.AlphaBlend;
     return true;
   }
 

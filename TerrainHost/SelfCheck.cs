@@ -52,13 +52,13 @@ internal static class SelfCheck
         // 2. names other tables point at
         var asked = new List<(string, string)>();
         foreach (var (bit, names) in book.Status) foreach (string n in names) asked.Add(($"StatusEffect bit {bit}", n));
-        foreach (var (degree, name) in book.Titles) asked.Add(($"Title {degree}", name));
+        foreach (var (title, name) in book.Titles) asked.Add(($"Title {title}", name));
         foreach (var (rank, name) in book.Peerage) asked.Add(($"peerage {rank}", name));
-        foreach (var (mother, dad) in book.MapFx) asked.Add(($"ActionMap3DEffect {mother}", dad.Item1));
-        foreach (var (motion, f) in book.Flying)
+        foreach (var (key, effect) in book.MapFx) asked.Add(($"ActionMap3DEffect {key}", effect.Name));
+        foreach (var (row, fly) in book.Flying)
         {
-            if (f.Item2.Length > 0) asked.Add(($"3DFlyingObj {motion}", f.Item2));
-            if (f.Item3.Length > 0) asked.Add(($"3DFlyingObj {motion} hit", f.Item3));
+            if (fly.Effect.Length > 0) asked.Add(($"3DFlyingObj {row}", fly.Effect));
+            if (fly.Target.Length > 0) asked.Add(($"3DFlyingObj {row} hit", fly.Target));
         }
         // Empty names and "none" in any case count as deliberate blanks, not as missing effects.
         var missing = asked.Where(a => a.Item2.Length > 0 && !a.Item2.Equals("none", StringComparison.OrdinalIgnoreCase) && book.Def(a.Item2) == null).ToList();
@@ -106,7 +106,7 @@ internal static class SelfCheck
                 if (r.Notes.Count > 0) sample.Add($"{item}\t{body}\t{string.Join(" | ", r.Notes)}");
 
                 // a garment with no v_armet point leaves hair and helmet with nothing to hang from
-                if (cat is >= 181 and < 200 && body == 1003 && !r.Points(100, 0).ContainsKey("v_armet")) { drop++; noHead.Add(item.ToString()); }
+                if (cat is >= 181 and < 200 && body == 1003 && !r.Points(Role.ActionStand, 0).ContainsKey("v_armet")) { drop++; noHead.Add(item.ToString()); }
             }
             catch (Exception e) { threw++; sample.Add($"{item}\t{body}\tTHREW {e.Message}"); }
         }
