@@ -98,7 +98,7 @@ internal sealed class Scene : IDisposable {
   int _stepsLogged;
 
   int _jumpsLogged;
-  const int ActionQueryShift = 156;
+  const int DashMessage = 156;
   const int ActionDash = 915;         // the teleport: 915..917
   const int ActionAfterDash = 300;    // his hands drop to his sides when he lands
 
@@ -410,7 +410,7 @@ internal sealed class Scene : IDisposable {
           return;
         }
         // The dash's target cell comes only with 28 bytes; a shorter dash is passed over.
-        if (kind == ActionQueryShift) { if (b.Length >= 28) Dash(who, U16(b, 24), U16(b, 26)); return; }
+        if (kind == DashMessage) { if (b.Length >= 28) Dash(who, U16(b, 24), U16(b, 26)); return; }
         // Only the low three bits hold the facing.
         if (kind == 79 && _others.TryGetValue(who, out var turned)) { turned.Facing = U16(b, 22) & 7; return; }
         if (kind == SignIn.ChangeAction && _others.TryGetValue(who, out var posing))
@@ -1537,7 +1537,7 @@ internal sealed class Scene : IDisposable {
         if (goal == null) continue;
         var packet = new byte[28];
         BitConverter.GetBytes(a.Id).CopyTo(packet, 4);
-        BitConverter.GetBytes((ushort)ActionQueryShift).CopyTo(packet, 20);
+        BitConverter.GetBytes((ushort)DashMessage).CopyTo(packet, 20);
         // The test dash stops one cell short of the goal character.
         BitConverter.GetBytes((ushort)(goal.X - Math.Sign(goal.X - a.X))).CopyTo(packet, 24);
         BitConverter.GetBytes((ushort)(goal.Y - Math.Sign(goal.Y - a.Y))).CopyTo(packet, 26);
