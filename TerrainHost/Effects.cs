@@ -186,15 +186,15 @@ internal sealed class EffectBook
     public static BlendState Blend(int src, int dst)
     {
         if (Blends.TryGetValue((src, dst), out var b)) return b;
-        static BlendMode B(int v, BlendMode d) => v switch
+        static BlendMode Mode(int code, BlendMode fallback) => code switch
         {
             1 => BlendMode.Zero, 2 => BlendMode.One, 3 => BlendMode.SourceColor, 4 => BlendMode.InverseSourceColor,
             5 => BlendMode.SourceAlpha, 6 => BlendMode.InverseSourceAlpha, 7 => BlendMode.One,
-            8 => BlendMode.Zero, 9 => BlendMode.DestinationColor, 10 => BlendMode.InverseDestinationColor, 11 => BlendMode.SourceAlphaSaturation, _ => d,
+            8 => BlendMode.Zero, 9 => BlendMode.DestinationColor, 10 => BlendMode.InverseDestinationColor, 11 => BlendMode.SourceAlphaSaturation, _ => fallback,
         };
-        var s = B(src, BlendMode.SourceAlpha);
-        var d2 = B(dst, BlendMode.InverseSourceAlpha);
-        return Blends[(src, dst)] = new BlendState { ColorSourceBlend = s, AlphaSourceBlend = s, ColorDestinationBlend = d2, AlphaDestinationBlend = d2 };
+        var source = Mode(src, BlendMode.SourceAlpha);
+        var destination = Mode(dst, BlendMode.InverseSourceAlpha);
+        return Blends[(src, dst)] = new BlendState { ColorSourceBlend = source, AlphaSourceBlend = source, ColorDestinationBlend = destination, AlphaDestinationBlend = destination };
     }
 }
 

@@ -381,7 +381,7 @@ public static class SignIn
         var packet = head.Concat(rest).ToArray();
 
         int at = 15;
-        string Text() { int n = BitConverter.ToInt32(packet, at); string s2 = Encoding.ASCII.GetString(packet, at + 4, n); at += 4 + n; return s2; }
+        string Text() { int n = BitConverter.ToInt32(packet, at); string text = Encoding.ASCII.GetString(packet, at + 4, n); at += 4 + n; return text; }
         // Skips three length-prefixed fields before p, g and the server key, which are hex text.
         at += 4 + BitConverter.ToInt32(packet, at);
         at += 4 + BitConverter.ToInt32(packet, at);
